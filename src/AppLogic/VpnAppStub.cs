@@ -6,51 +6,6 @@ using Ralmelix.ViewModels;
 
 namespace Ralmelix.AppLogic
 {
-    internal static class Delay
-    {
-        private static readonly TimeSpan longDelay = TimeSpan.FromMilliseconds(1000);
-        private static readonly TimeSpan shortDelay = TimeSpan.FromMilliseconds(123);
-        /// <summary>
-        /// (1000 + 123) / 2 gives 561.5 ms.
-        /// </summary>
-        private static readonly TimeSpan medDelay = TimeSpan.FromMilliseconds((longDelay.TotalMilliseconds + shortDelay.TotalMilliseconds) / 2);
-
-        public static Task Long()
-        {
-            return Task.Delay(longDelay);
-        }
-
-        public static Task Medium()
-        {
-            return Task.Delay(medDelay);
-        }
-
-        public static Task Short()
-        {
-            return Task.Delay(shortDelay);
-        }
-    }
-
-    /// <summary>
-    /// Data stays null for any result other than Success.
-    /// </summary>
-    public class NetworkActionResponse<T> where T: class
-    {
-        public NetworkActionResult Result { get; set; }
-        public T Data { get; set; }
-
-        public NetworkActionResponse(T data)
-        {
-            this.Result = NetworkActionResult.Success;
-            this.Data = data;
-        }
-
-        public NetworkActionResponse(NetworkActionResult result)
-        {
-            this.Result = result;
-        }
-    }
-
     /// <summary>
     /// Builds the account, connection and payments parts, and wires the account's login and logout
     /// hooks to the other two.

@@ -220,17 +220,6 @@ namespace Ralmelix.Controls
     }
 
     /// <summary>
-    /// Which half of a ListBoxItem a drag is hovering over — the template
-    /// uses this to draw an insert line above or below it.
-    /// </summary>
-    public enum ListBoxDropPosition
-    {
-        None,
-        Before,
-        After
-    }
-
-    /// <summary>
     /// Context handed to the ListBox's reorder command: which <see cref="Source"/>
     /// item is being moved, and which <see cref="Target"/> it hovers / is dropped on,
     /// plus whether it lands after that target. Role-free.

@@ -7,8 +7,6 @@ using Newtonsoft.Json.Linq;
 
 namespace Ralmelix.Core
 {
-    public enum DnsAnswerKind { Resolved, NoRecord, Unavailable }
-
     public sealed class DnsAnswer
     {
         public static readonly DnsAnswer NoRecord =
