@@ -224,6 +224,9 @@ namespace Ralmelix.API
         [JsonPropertyAttribute("token")]
         public string LoginToken { get; set; }
 
+        [JsonPropertyAttribute("qr_code")]
+        public string QrCode { get; set; }
+
         [JsonPropertyAttribute("expire_date")]
         public Nullable<long> ExpireDateTimestamp { get; set; }
         
