@@ -503,7 +503,7 @@ namespace Ralmelix.Core
                                 Application.Current.MainWindow,
                                 string.Format(Strings.OutboundAdapterMissingWarningText, outboundInterfaceName),
                                 Strings.OutboundAdapterMissingWarningTitle,
-                                image: MessageBoxImage.Exclamation)) != MessageBoxResult.OK)
+                                null, null, MessageBoxImage.Exclamation)) != MessageBoxResult.OK)
                             {
                                 return false;
                             }
@@ -701,7 +701,7 @@ namespace Ralmelix.Core
                     Strings.SmartCountryDatabaseMissingTitle,
                     yesButtonText: Strings.SmartCountryDatabaseMissingDownloadButtonText,
                     noButtonText: Strings.SmartCountryDatabaseMissingConnectAnywayButtonText,
-                    image: MessageBoxImage.Exclamation));
+                    cancelButtonText: null, icon: MessageBoxImage.Exclamation));
             }
             else
             {
@@ -710,7 +710,7 @@ namespace Ralmelix.Core
                     promptText,
                     Strings.SmartCountryDatabaseMissingTitle,
                     okButtonText: Strings.SmartCountryDatabaseMissingConnectAnywayButtonText,
-                    image: MessageBoxImage.Warning) == MessageBoxResult.OK);
+                    cancelButtonText: null, icon: MessageBoxImage.Warning) == MessageBoxResult.OK);
                 // Maps "connect anyway" to No, so both dialog shapes share the Yes/No/Cancel
                 // handling below. A None result from a failed dialog falls through to true and
                 // connects without downloading.
@@ -739,7 +739,7 @@ namespace Ralmelix.Core
                         Application.Current.MainWindow,
                         Strings.SmartCountryDatabaseDownloadFailedText,
                         Strings.SmartCountryDatabaseMissingTitle,
-                        image: MessageBoxImage.Exclamation) == MessageBoxResult.OK);
+                        null, null, MessageBoxImage.Exclamation) == MessageBoxResult.OK);
                     if (!connectAnyway)
                         return false;
                 }
@@ -784,7 +784,7 @@ namespace Ralmelix.Core
                 Strings.SmartCountryAppliedMismatchWarningTitle,
                 yesButtonText: Strings.SmartCountryAppliedMismatchDisconnectButtonText,
                 noButtonText: Strings.SmartCountryAppliedMismatchStayConnectedButtonText,
-                image: MessageBoxImage.Warning)) == MessageBoxResult.Yes;
+                icon: MessageBoxImage.Warning)) == MessageBoxResult.Yes;
 
             if (dropTheConnection)
             {
@@ -861,7 +861,7 @@ namespace Ralmelix.Core
                 Logger.Error("Local service files missing — cannot start service");
                 InvokeOnMainThread(() => CustomMessageBox.ShowOK(System.Windows.Application.Current.MainWindow,
                     PrepareBrandedString(Strings.LocalServiceFilesAreMissingErrorDialogText),
-                    Strings.CommonErrorDialogHeaderTitle, image: MessageBoxImage.Hand));
+                    Strings.CommonErrorDialogHeaderTitle, null, MessageBoxImage.Hand));
                 return false;
             }
 
@@ -887,7 +887,7 @@ namespace Ralmelix.Core
                 Application.Current.MainWindow,
                 message,
                 Strings.CommonErrorDialogHeaderTitle,
-                image: MessageBoxImage.Hand));
+                null, MessageBoxImage.Hand));
         }
 
         public static async Task<bool> StopConnection()

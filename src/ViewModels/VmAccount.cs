@@ -74,7 +74,7 @@ namespace Ralmelix.ViewModels
         void ShowRegister()
         {
             DisplayView<RegisterViewControl, VmRegister>(
-                new VmRegister(app, RegisterMode.Register, onContinue: () => {
+                new VmRegister(app, RegisterMode.Register, goNext: () => {
                     // app.Account.VerificationCodeEmail is read when onContinue runs, not when the
                     // register screen is built, so it picks up the address submitted on that
                     // screen.
@@ -90,7 +90,7 @@ namespace Ralmelix.ViewModels
                             ShowRegister
                         )
                     );
-                }, onCancel: ShowSignin)
+                }, goBack: ShowSignin)
             );
         }
 
@@ -116,12 +116,12 @@ namespace Ralmelix.ViewModels
                                         new VmRegister(
                                             app,
                                             RegisterMode.ChangePasswordByEmail,
-                                            onContinue: () => {
+                                            goNext: () => {
                                                 DisplayView<CongratulationViewControl, VmCongratulationMessage>(
                                                     new VmCongratulationMessage(CongratulationMessage.PasswordChanged, ShowSignin)
                                                 );
                                             },
-                                            onCancel: ShowSignin
+                                            goBack: ShowSignin
                                         )
                                     );
                                 },
@@ -129,9 +129,9 @@ namespace Ralmelix.ViewModels
                             )
                         );
                     },
-                    onCancel: ShowSignin,
-                    recoveryCodeAction: null,
-                    QRCodeAction: SignInWithQRCode
+                    goBack: ShowSignin,
+                    goToChangePassword: null,
+                    goToQRCode: SignInWithQRCode
                 )
             );
         }
@@ -145,9 +145,9 @@ namespace Ralmelix.ViewModels
                     SigninMode.QRCode,
                     app,
                     showMainView,
-                    onCancel: ShowSignin,
-                    recoveryCodeAction: null,
-                    QRCodeAction: SignInWithQRCode
+                    goBack: ShowSignin,
+                    goToChangePassword: null,
+                    goToQRCode: SignInWithQRCode
                 )
             );
         }
@@ -162,12 +162,12 @@ namespace Ralmelix.ViewModels
                 new VmRegister(
                     app,
                     RegisterMode.ChangeMyPassword,
-                    onContinue: () => {
+                    goNext: () => {
                         DisplayView<CongratulationViewControl, VmCongratulationMessage>(
                             new VmCongratulationMessage(CongratulationMessage.PasswordChanged, ShowSignin)
                         );
                     },
-                    onCancel: showMainView
+                    goBack: showMainView
                 )
             );
         }

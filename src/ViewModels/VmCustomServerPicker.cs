@@ -229,7 +229,7 @@ namespace Ralmelix.ViewModels
                 return;
 
             hideDialog();
-            VPNApp.ShowDialog(Title, string.Format(LocalizationHelper.GetString("loc_CustomServers_Exported"), count));
+            VPNApp.ShowDialog(Title, string.Format(LocalizationHelper.GetString("loc_CustomServers_Exported"), count), null);
         }
 
         private void Import()
@@ -237,7 +237,7 @@ namespace Ralmelix.ViewModels
             var imported = VPNApp.CustomServers.Import(Selected);
             hideDialog();
             // Reports the number that Import returns, not the number of rows checked.
-            VPNApp.ShowDialog(Title, string.Format(LocalizationHelper.GetString("loc_CustomServers_Imported"), imported));
+            VPNApp.ShowDialog(Title, string.Format(LocalizationHelper.GetString("loc_CustomServers_Imported"), imported), null);
         }
     }
 

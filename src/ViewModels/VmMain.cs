@@ -111,7 +111,7 @@ namespace Ralmelix.ViewModels
 
         /// <summary>
         /// Read through from app.Account with no notification of their own. After the account
-        /// changes, a view model must raise them, as onDeleteAccount does.
+        /// changes, a view model must raise them, as onAccountChanged does.
         /// </summary>
         public string AccountName => app.Account.DisplayName;
         public bool ShowNoEmailBadge => !app.Account.HasEmail;
@@ -291,7 +291,7 @@ namespace Ralmelix.ViewModels
                     new DialogControls(this),
                     goToLogin,
                     goToChangePassword,
-                    onDeleteAccount: () => {
+                    onAccountChanged: () => {
                         // Refresh header button bindings
                         HandlePropertyChanged(nameof(ShowNoEmailBadge));
                         HandlePropertyChanged(nameof(ShowAffiliateProgramButton));

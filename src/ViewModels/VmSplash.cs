@@ -454,7 +454,7 @@ namespace Ralmelix.ViewModels
             {
                 // geo-all is fetched in advance only in smart connection mode, and only when some
                 // effective country other than "cn" is selected.
-                if (VPNApp.SettingsManager.RoutingMode != RoutingMode.SmartConnection)
+                if (VPNApp.SettingsManager.RoutingMode != RoutingMode.Smart)
                 {
                     return;
                 }

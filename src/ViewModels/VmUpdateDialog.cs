@@ -4,6 +4,7 @@ using Ralmelix.API;
 using System.Windows.Input;
 using Ralmelix.ViewModels.Utils;
 using Ralmelix.AppLogic;
+using Ralmelix.Core;
 
 namespace Ralmelix.ViewModels
 {
