@@ -833,7 +833,7 @@ namespace Ralmelix.ViewModels
             item.TestText = LocalizationHelper.GetString("loc_CustomServer_Testing");
             var result = await CustomServerTestText.Run(server, VPNApp.CustomServers.Password(server));
             var text = CustomServerTestText.Describe(result, server);
-            item.TestState = result.Ok ? CustomServerTestState.Success : CustomServerTestState.Failed;
+            item.TestState = result.Ok ? CustomServerTestState.Ok : CustomServerTestState.Failed;
             item.TestText = text;
 
             // The result stays for ten seconds. It is cleared only if a newer test has not
