@@ -527,6 +527,12 @@ namespace Ralmelix.Resources {
             }
         }
 
+        internal static string StartErrorServiceUnreachable {
+            get {
+                return ResourceManager.GetString("StartErrorServiceUnreachable", resourceCulture);
+            }
+        }
+
         internal static string MainScreenFreeTrialHasExpiredText {
             get {
                 return ResourceManager.GetString("MainScreenFreeTrialHasExpiredText", resourceCulture);
@@ -974,6 +980,18 @@ namespace Ralmelix.Resources {
         internal static string UpdateScreenOpenDownloadPageButtonText {
             get {
                 return ResourceManager.GetString("UpdateScreenOpenDownloadPageButtonText", resourceCulture);
+            }
+        }
+        
+        internal static string PerAppBrowseTitle {
+            get {
+                return ResourceManager.GetString("PerAppBrowseTitle", resourceCulture);
+            }
+        }
+        
+        internal static string PerAppBrowseFilter {
+            get {
+                return ResourceManager.GetString("PerAppBrowseFilter", resourceCulture);
             }
         }
     }
