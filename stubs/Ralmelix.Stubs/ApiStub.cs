@@ -2,7 +2,7 @@
 // on 127.0.0.1 for runs and tests on this machine and keeps everything in memory. It sends no mail (verification
 // codes are printed on the console), takes no money (an account stays unpaid until a test calls MarkPaid; Connect
 // for an unpaid account answers as for an expired trial) and carries no traffic (Connect points at 127.0.0.1).
-// Its routes are listed in API-ROUTES.md beside this file; the nodes come from nodes.json.
+// Its routes are listed in the README; the nodes come from nodes.json.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;

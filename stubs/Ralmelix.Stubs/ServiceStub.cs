@@ -1,6 +1,6 @@
 // Stand-in for the local Windows service (RalmelixService, ralmelix-service.exe). It holds NO tunnel:
 // it keeps the state a tunnel would have, checks a start request the way the service answers it, tests a
-// server by a plain TCP connect and writes its log file. Routes and payloads: SERVICE-ROUTES.md.
+// server by a plain TCP connect and writes its log file. Routes and payloads: see the README.
 // Run: Ralmelix.Stubs service <port> [logFolder]; tests create it in-process (Dispose stops it).
 using System.Diagnostics;
 using System.Net;
