@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Resources;
+using System.Text.RegularExpressions;
 using Ralmelix.ViewModels;
 using Xunit;
 
@@ -36,6 +37,24 @@ namespace Ralmelix.Tests
             foreach (var language in Languages)
             {
                 // Only the language's own file, without falling back to English.
+                var set = Manager.GetResourceSet(language, true, false)!;
+                Assert.Empty(keys.Where(k => string.IsNullOrWhiteSpace(set.GetString(k))));
+            }
+        }
+
+        [Fact]
+        public void EveryKeyOfTheViewsHasAValueInEachLanguage()
+        {
+            // The XAML files of the source tree, found above the test assembly.
+            var root = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(root.FullName, "src", "Ralmelix.csproj")))
+                root = root.Parent!;
+            var keys = Directory.GetFiles(Path.Combine(root.FullName, "src"), "*.xaml", SearchOption.AllDirectories)
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\{loc:Loc\s+(\w+)").Select(m => m.Groups[1].Value))
+                .Distinct().ToList();
+            Assert.NotEmpty(keys);
+            foreach (var language in Languages)
+            {
                 var set = Manager.GetResourceSet(language, true, false)!;
                 Assert.Empty(keys.Where(k => string.IsNullOrWhiteSpace(set.GetString(k))));
             }
