@@ -124,6 +124,8 @@ namespace Ralmelix.ViewModels
             try
             {
                 var account = await app.Account.GetAppUpdateWithFiles();
+                // GetAppUpdateWithFiles answers null, not an exception, when the check failed.
+                manualUpdateCheckFailed = account == null;
                 return account?.App;
             }
             catch (Exception ex)
@@ -911,6 +913,12 @@ namespace Ralmelix.ViewModels
                 {
                     VPNApp.SettingsManager.GeoAllDatabaseUpdate = geoAllDatabaseUpdate;
                     State = SmartRoutingDatabaseState.UpdateAvailable;
+                }
+                else if (account == null)
+                {
+                    // GetAppUpdateWithFiles answers null, not an exception, when the check failed.
+                    SmartRoutingDatabaseStatusMessage = LocalizationHelper.GetString("loc_SmartRoutingDatabaseCheckFailed");
+                    State = SmartRoutingDatabaseState.Error;
                 }
                 else
                 {

@@ -205,15 +205,6 @@ public sealed class JobTestsSettings : JobTestBase
     }
 
     [Fact]
-    public async Task FailedUpdateCheckIsNotUpToDate()
-    {
-        // VmSettings tells "check failed" from "up to date" by an exception (VmSettings.cs:126-132, 151-154; the
-        // geo database check likewise, VmSettings.cs:904-918), but the check answers null for both.
-        APIServer.SetAPIBaseUrls(new[] { DeadUrl() });
-        await Assert.ThrowsAnyAsync<Exception>(() => App.Account.GetAppUpdateWithFiles());
-    }
-
-    [Fact]
     public void Job34_StartWithWindowsCommand()
     {
         const string exe = @"C:\Program Files\Ralmelix\Ralmelix.exe";

@@ -152,5 +152,8 @@ public sealed class JobTestsStart : JobTestBase
         Assert.True(VPNApp.IsWebUrl(offer.Url));
         APIServer.Init("1.0", "5");
         Assert.Null((await App.Account.GetAppUpdateWithFiles()).App);
+        // No reply at all is null, which the settings' "check now" reports as a failed check.
+        APIServer.SetAPIBaseUrls(new[] { DeadUrl() });
+        Assert.Null(await App.Account.GetAppUpdateWithFiles());
     }
 }
