@@ -7,6 +7,9 @@ using Ralmelix.Core;
 using Ralmelix.Stubs;
 using Xunit;
 
+// The tests share the process-wide settings, VPNApp and APIServer state: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ralmelix.Tests;
 
 /// <summary>
