@@ -15,7 +15,7 @@ namespace Ralmelix.Tests;
 [Collection("APIServer")]
 public sealed class ApiServerTests : IDisposable
 {
-    readonly ApiStub stub = new ApiStub(FreePort(), "DE");
+    readonly ApiStub stub = new ApiStub(JobTestBase.FreePort(), "DE");
     static readonly HttpClient http = new HttpClient();
 
     public ApiServerTests()
@@ -25,15 +25,6 @@ public sealed class ApiServerTests : IDisposable
     }
 
     public void Dispose() => stub.Dispose();
-
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     static async Task<string> Code<T>(Task<T> send, ApiStub stub, string email)
     {
@@ -158,7 +149,7 @@ public sealed class ApiServerTests : IDisposable
     [Fact]
     public async Task ConfigUpdatesAndFailover()
     {
-        var dead = "http://127.0.0.1:" + FreePort();
+        var dead = "http://127.0.0.1:" + JobTestBase.FreePort();
         Assert.Equal("DE", (await APIServer.GetAppConfig(stub.BaseUrl))!.UserCountryIsoCode);
         Assert.Null(await APIServer.GetAppConfig(dead));
 
@@ -180,14 +171,14 @@ public sealed class ApiServerTests : IDisposable
     {
         var port = new Uri(stub.BaseUrl).Port;
         Assert.True(await APIServer.ProbeConfigAtAddress("http://localhost:" + port, "127.0.0.1"));
-        Assert.False(await APIServer.ProbeConfigAtAddress("http://localhost:" + FreePort(), "127.0.0.1"));
+        Assert.False(await APIServer.ProbeConfigAtAddress("http://localhost:" + JobTestBase.FreePort(), "127.0.0.1"));
     }
 
     [Fact]
     public async Task DiscoveryTakesTheFirstServingDomain()
     {
-        var dead = "http://127.0.0.1:" + FreePort();
-        using var second = new ApiStub(FreePort(), "FR");
+        var dead = "http://127.0.0.1:" + JobTestBase.FreePort();
+        using var second = new ApiStub(JobTestBase.FreePort(), "FR");
         var store = new MemoryStore();
         var sources = new List<Func<Task<IList<string>?>>>
         {

@@ -78,7 +78,7 @@ public abstract class JobTestBase : IDisposable
             File.Delete(ConfigFile);
     }
 
-    protected static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -16,7 +16,7 @@ public sealed class LocalServiceManagerTests : IDisposable
 
     public LocalServiceManagerTests()
     {
-        int port = FreePort();
+        int port = JobTestBase.FreePort();
         stub = new ServiceStub(port, logFolder);
         // The registry discovery path can't be read here, so the default port is used.
         manager = new LocalServiceManager("RalmelixService", "ralmelix-service.exe", port, "Ralmelix");
@@ -28,22 +28,13 @@ public sealed class LocalServiceManagerTests : IDisposable
         Directory.Delete(logFolder, true);
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static TunnelStartRequest Request(RoutingMode routing = RoutingMode.Global) => new TunnelStartRequest
     {
         Node = new FullVpnNode { IDName = "us-1", Host = "127.0.0.1", Port = 443 },
         DnsServer = DnsServer.Google,
         RoutingMode = routing,
         VpnMode = VpnMode.Socks,
-        Socks5Port = FreePort(),
+        Socks5Port = JobTestBase.FreePort(),
         SmartCountries = new[] { "KE", "CN" },
         SmartDomainSuffixEnabled = true,
     };
@@ -130,7 +121,7 @@ public sealed class LocalServiceManagerTests : IDisposable
     [Fact]
     public async Task NothingListeningGivesNoReply()
     {
-        var absent = new LocalServiceManager("RalmelixService", "ralmelix-service.exe", FreePort(), "");
+        var absent = new LocalServiceManager("RalmelixService", "ralmelix-service.exe", JobTestBase.FreePort(), "");
 
         Assert.Null(await absent.GetConnectionStatus());
         Assert.Null(await absent.StartConnection(Request()));
