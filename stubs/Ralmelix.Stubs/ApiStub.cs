@@ -455,7 +455,7 @@ public sealed class ApiStub : IDisposable
     {
         if (codes.TryGetValue(purpose + ":" + email, out var last) && Now - last.Sent < CodeResendDelay)
             throw new ApiError(429, "TooManyRequests", "Wait a moment before asking for another code");
-        var code = new Code { Value = RandomText("0123456789", 6), Sent = Now };
+        var code = new Code { Value = RandomText("0123456789", 4), Sent = Now };
         codes[purpose + ":" + email] = code;
         Console.WriteLine($"[api] {purpose} code for {email}: {code.Value} (valid {CodeLifetime.TotalMinutes} minutes)");
     }

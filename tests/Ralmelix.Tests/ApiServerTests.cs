@@ -46,7 +46,7 @@ public sealed class ApiServerTests : IDisposable
     public async Task RegisterLoginAndPasswords()
     {
         var code = await Code(APIServer.SendRegistrationCode("ann@example.com"), stub, "ann@example.com");
-        Assert.Equal("InvalidVerificationCode", await Fails(() => APIServer.Register("d", "ann@example.com", "secret1", code == "000000" ? "111111" : "000000")));
+        Assert.Equal("InvalidVerificationCode", await Fails(() => APIServer.Register("d", "ann@example.com", "secret1", code == "0000" ? "1111" : "0000")));
         var created = await APIServer.Register("d", "ann@example.com", "secret1", code);
         var account = (await APIServer.GetAccountData(created!.AuthData.AccessToken))!.Account;
         Assert.Equal("ann@example.com", account.Email);

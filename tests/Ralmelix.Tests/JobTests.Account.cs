@@ -2,6 +2,7 @@ using System.Net.Http;
 using Ralmelix.API;
 using Ralmelix.AppLogic;
 using Ralmelix.Core;
+using Ralmelix.ViewModels;
 using Xunit;
 
 namespace Ralmelix.Tests;
@@ -63,7 +64,7 @@ public sealed class JobTestsAccount : JobTestBase
         Assert.Equal(NetworkActionResult.TooManyRequests, await App.Account.ChangePasswordByEmailBegin("pw@example.com"));
         var code = Api.LastCodeSentTo("pw@example.com")!;
         // The code is checked with the new password; a wrong one can be entered again.
-        Assert.True(await App.Account.ChangePasswordByEmailCheckCode(code == "000000" ? "111111" : "000000"));
+        Assert.True(await App.Account.ChangePasswordByEmailCheckCode(code == "0000" ? "1111" : "0000"));
         Assert.Equal(NetworkActionResult.InvalidCode, await App.Account.ChangePasswordByEmailPerform("secret2"));
         await App.Account.ChangePasswordByEmailCheckCode(code);
         Assert.Equal(NetworkActionResult.Success, await App.Account.ChangePasswordByEmailPerform("secret2"));
@@ -76,7 +77,10 @@ public sealed class JobTestsAccount : JobTestBase
         Assert.False(InputValidator.IsValidEmail("new@example"));
         Assert.True(await App.Account.RegisterBegin("new@example.com", "secret1"));
         var code = Api.LastCodeSentTo("new@example.com")!;
-        Assert.False(await App.Account.RegisterConfirm(code == "000000" ? "111111" : "000000"));
+        // The code screen takes the code as it was sent.
+        var screen = new VmVerificationCode("new@example.com", App.Account.RegisterConfirm, () => { }, () => { }) { CodeText = code };
+        Assert.True(screen.ConfirmCommand.CanExecute(null!));
+        Assert.False(await App.Account.RegisterConfirm(code == "0000" ? "1111" : "0000"));
         Assert.False(Accounts.IsAuthenticated);
 
         await App.Account.RegisterConfirm(code);
