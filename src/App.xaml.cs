@@ -357,8 +357,8 @@ namespace Ralmelix
       Core.Logger.Init($"Ralmelix GUI v{strVer} build {iBuild}");
       VPNApp.Init("Ralmelix", strVer, iBuild, LOCAL_SERVICE_NAME, LOCAL_SERVICE_FILENAME, DEFAULT_LOCAL_SERVICE_PORT,
         "Ralmelix", "https://vpn-provider.example/index.php?rp=/knowledgebase/3/terms.html", "https://vpn-provider.example/index.php?rp=/knowledgebase/4/privacy.html");
-      // The debug logging setting is only applied once settings exist.
-      if (VPNApp.SettingsManager != null)
+      // The debug logging setting is only applied once VPNApp.Init has finished (not after a settings reset).
+      if (VPNApp.IsInitialized)
         Core.Logger.Enabled = VPNApp.SettingsManager.DebugLoggingEnabled;
     }
 
@@ -571,13 +571,13 @@ namespace Ralmelix
         LogScreenshot("Output folder: " + outputFolder);
         Directory.CreateDirectory(outputFolder);
 
+        // Keeps the screenshot run from writing settings to disk.
+        SettingsManager.SuppressPersistence = true;
+
         // Screenshot runs pass the full version string, build 0 and empty terms and privacy links.
         VPNApp.Init("Ralmelix", GetType().Assembly.GetName().Version!.ToString(), 0,
             LOCAL_SERVICE_NAME, LOCAL_SERVICE_FILENAME, DEFAULT_LOCAL_SERVICE_PORT,
             "Ralmelix", "", "");
-
-        // Keeps the screenshot run from writing settings to disk.
-        SettingsManager.SuppressPersistence = true;
 
         // Sign in with the screenshot account before capturing, so the main window
         // screenshots show a populated server list.
@@ -698,44 +698,13 @@ namespace Ralmelix
       Dispatcher.PushFrame(frame);
     }
 
-    internal static async Task<bool> ConfigureApiDomainsAsync()
+    internal static Task<bool> ConfigureApiDomainsAsync()
     {
-      // Sources are tried in order. The first domain that returns an app config makes its whole
-      // source list the API URLs.
-      Func<Task<IList<string>?>>[] sources =
-      {
-        APIDetection.loadDomains1,
-        APIDetection.loadDomains2,
-        APIDetection.loadDomains3
-      };
-
-      foreach (var source in sources)
-      {
-        try
-        {
-          // An exception from a source or a domain skips the rest of that source's domains.
-          var domains = await source();
-          if (domains == null)
-            continue;
-
-          foreach (var domain in domains)
-          {
-            // A null config moves on to the next domain.
-            var config = await APIServer.GetAppConfig(domain);
-            if (config != null)
-            {
-              VPNApp.SetAPIUrls(domains);
-              return true;
-            }
-          }
-        }
-        catch (Exception ex)
-        {
-          LogScreenshot("API domain source failed (non-fatal): " + ex.Message);
-        }
-      }
-
-      return false;
+      // Found as the program's start finds it (VmSplash.DetectAPI): RALMELIX_API_URL, or the stored list and the
+      // carrier lists. A domain that returns an app config serves.
+      async Task<ApiDomainDiscovery.ProbeOutcome> Probe(string domain) =>
+        await APIServer.GetAppConfig(domain) != null ? ApiDomainDiscovery.ProbeOutcome.Served : ApiDomainDiscovery.ProbeOutcome.Failed;
+      return new ApiDomainDiscovery(null, null).DetectAsync(Probe, Probe, VPNApp.SetAPIUrls);
     }
   }
 }

@@ -114,7 +114,7 @@ namespace Ralmelix.Core
                     SettingsManager.ResetSettings();
                     // The reset instance is started with "--after-reset" and this one shuts down.
                     // Choosing No only shuts down and leaves the corrupt settings in place.
-                    Process.Start(Application.ResourceAssembly.Location, "--after-reset");
+                    Process.Start(AppUtil.GetAppFilePath(), "--after-reset");
                 }
                 Application.Current.Shutdown();
                 return;

@@ -52,9 +52,10 @@ namespace Ralmelix.ViewModels
 
         void ShowSplash()
         {
-            DisplayView<SplashViewControl, VmSplash>(
-                new VmSplash(app, showMainView, ShowSignin)
-            );
+            var splash = new VmSplash(app, showMainView, ShowSignin);
+            DisplayView<SplashViewControl, VmSplash>(splash);
+            // Started here, not when the view loads: a minimized start shows no window but does the same work.
+            splash.ProceedCommand.Execute(null);
         }
 
         void ShowSignin()
