@@ -625,6 +625,7 @@ namespace Ralmelix.Core
                 if (ex.ErrorCode == "FreeTrialHasExpired")
                 {
                     ShowErrorDialog(Strings.MainScreenFreeTrialHasExpiredText);
+                    return false;
                 }
                 ExceptionManager.CaptureException(ex);
                 ShowErrorDialog(ex.Message);

@@ -1155,6 +1155,7 @@ namespace Ralmelix.ViewModels
             // The text box is rewritten with the normalized list, so the user sees what was
             // actually saved.
             BypassDomainsText = string.Join(", ", targets);
+            HandlePropertyChanged(nameof(BypassDomainsText));
             VPNApp.SettingsManager.BypassDomains = targets;
             VPNApp.SettingsManager.ResolveBypassLocally = ResolveBypassLocally;
 
