@@ -92,8 +92,13 @@ namespace Ralmelix.Controls
                 var viewH = listBox.ActualHeight;
 
                 // Moves the item's top to (viewH - itemH) / 2 within the list. Example: offset
-                // 200, itemY 300, viewH 400, itemH 40 gives 200 + 300 - 180 = 320.
-                var targetOffsetY = scroll.VerticalOffset + itemY - (viewH - itemH) / 2.0;
+                // 200, itemY 300, viewH 400, itemH 40 gives 200 + 300 - 180 = 320. A list that
+                // scrolls by whole items counts its offset in items, so the distance is turned
+                // into items first: 120 px of 40 px items is 3 items.
+                var distance = itemY - (viewH - itemH) / 2.0;
+                if (scroll.CanContentScroll && VirtualizingPanel.GetScrollUnit(listBox) == ScrollUnit.Item && itemH > 0)
+                    distance /= itemH;
+                var targetOffsetY = scroll.VerticalOffset + distance;
                 scroll.ScrollToVerticalOffset(targetOffsetY);
 
                 SetHasCentered(listBox, true);
@@ -101,8 +106,8 @@ namespace Ralmelix.Controls
         }
 
         /// <summary>
-        /// Checks the top-level generator first, then each realized GroupItem that has an items
-        /// host panel. Returns null when no realized container is found.
+        /// Checks the top-level generator first, then the children of each realized GroupItem's
+        /// items host panel. Returns null when no realized container is found.
         /// </summary>
         private static ListBoxItem? GetContainerForItem(ItemsControl parent, object item)
         {
@@ -116,13 +121,14 @@ namespace Ralmelix.Controls
             {
                 var gi = parent.ItemContainerGenerator.ContainerFromIndex(i) as GroupItem;
                 if (gi is null) continue;
-                if (GetItemsHostPanel(gi) is null) continue;  // skip paused/empty groups
+                var host = GetItemsHostPanel(gi);
+                if (host is null) continue;  // skip paused/empty groups
 
-                var nested = ItemsControl.ItemsControlFromItemContainer((DependencyObject)gi);
-                if (nested is null) continue;                  // avoid transient nulls
-
-                var container = GetContainerForItem(nested, item);
-                if (container != null) return container;
+                // The group's containers are the children of its items host panel; the owner of a
+                // GroupItem is the ListBox itself, so asking it again would never end.
+                foreach (var child in host.Children)
+                    if (child is ListBoxItem container && ReferenceEquals(container.DataContext, item))
+                        return container;
             }
             return null;
         }

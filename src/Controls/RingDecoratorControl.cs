@@ -42,6 +42,8 @@ namespace Ralmelix.Controls
                 case NotifyCollectionChangedAction.Remove:
                     foreach (RingElement rd in e.OldItems)
                     {
+                        // A removed ring is no longer redrawn, so a later change can't add it back.
+                        rd.RedrawCallback = null;
                         this.Children.Remove(rd.Element);
                     }
                     break;
@@ -110,7 +112,8 @@ namespace Ralmelix.Controls
         {
             var path = cc.Element;
             this.Children.Remove(path);
-            BindingOperations.ClearAllBindings(cc);
+            // Only the old path's own bindings go; the ones set on the ring element stay.
+            BindingOperations.ClearAllBindings(path);
             // The rebuilt path is appended, so it is drawn above the other rings from now on.
             this.Children.Add(MakeRing(cc));
         }

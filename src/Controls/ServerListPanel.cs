@@ -17,7 +17,8 @@ namespace Ralmelix.Controls
 
         /// <summary>
         /// Changing the index re-runs measure, which recomputes visibility and scaling. -1 is
-        /// treated as 0; any other value must be a valid child index.
+        /// treated as 0, and an index past the last child, as after children are removed, as the
+        /// last child.
         /// </summary>
         public static readonly DependencyProperty CenteredItemIndexProperty =
             DependencyProperty.Register("CenteredItemIndex",
@@ -49,7 +50,7 @@ namespace Ralmelix.Controls
             typeof(int),
             typeof(ServerListPanel),
             new FrameworkPropertyMetadata(3,
-            FrameworkPropertyMetadataOptions.AffectsArrange));
+            FrameworkPropertyMetadataOptions.AffectsMeasure));
 
         public int MaxSiblingsVisible
         {
@@ -76,6 +77,8 @@ namespace Ralmelix.Controls
             var index = CenteredItemIndex;
             if (index == -1)
                 index = 0;
+            else if (index >= InternalChildren.Count)
+                index = InternalChildren.Count - 1;
 
             // Apply scaling
             Action<UIElement, int> ScaleElement = (el, power) =>
@@ -112,16 +115,17 @@ namespace Ralmelix.Controls
                 ScaleElement(InternalChildren[i], i - index);
             }
 
-            // Calculate overall scroll area
+            // Calculate overall scroll area; the panel is as wide as its widest child.
             double totalHeight = 0.0;
+            double width = 0.0;
             foreach (UIElement child in InternalChildren)
             {
                 child.Measure(availableSize);
                 totalHeight += child.DesiredSize.Height;
+                width = Math.Max(width, child.DesiredSize.Width);
             }
 
-            var measuredSize = base.MeasureOverride(availableSize);
-            return new Size(measuredSize.Width, totalHeight);
+            return new Size(width, totalHeight);
         }
     
 
@@ -133,6 +137,8 @@ namespace Ralmelix.Controls
             var index = CenteredItemIndex;
             if (index == -1)
                 index = 0;
+            else if (index >= InternalChildren.Count)
+                index = InternalChildren.Count - 1;
 
             // first find the relative middle of the activity
             double yCenter = finalSize.Height / 2.0;

@@ -90,8 +90,9 @@ namespace Ralmelix.ViewModels
                 {
                     var image = new BitmapImage();
                     image.BeginInit();
-                    // OnLoad reads the whole file during EndInit, so read errors are raised inside
-                    // this try and the file is not held open afterwards.
+                    // OnLoad reads the whole file during EndInit, so read errors, and the format error
+                    // of a corrupt or truncated image, are raised inside this try and the file is not
+                    // held open afterwards.
                     image.CacheOption = BitmapCacheOption.OnLoad;
                     image.UriSource = new Uri(dialog.FileName);
                     image.EndInit();
@@ -100,7 +101,7 @@ namespace Ralmelix.ViewModels
 
                 return ReadText(File.ReadAllText(dialog.FileName));
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException || ex is System.FormatException)
             {
                 Logger.Warn("Custom server file read failed: " + ex.GetType().Name);
                 return new CustomServerReadResult { Failure = LocalizationHelper.GetString("loc_CustomServers_ReadFailed") };

@@ -54,7 +54,7 @@ namespace Ralmelix.ViewModels
                 }
             }
             if (charsSinceLastChange > 0)
-                parts.Add(new DescriptionTextPart(description.Substring(description.Length - charsSinceLastChange, charsSinceLastChange), false));
+                parts.Add(new DescriptionTextPart(description.Substring(description.Length - charsSinceLastChange, charsSinceLastChange), accent));
             return parts.ToArray();
         }
     }

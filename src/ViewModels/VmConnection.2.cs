@@ -39,12 +39,12 @@ namespace Ralmelix.ViewModels
             }
             set
             {
-                // Setting the selection also saves its NodeId in settings. A null value saves an
-                // empty string, which happens when the node list is empty.
+                // Setting the selection also saves its NodeId in settings. A null value, as when
+                // the node list is still empty, keeps the saved node for a later restore.
                 _Servers_SelectedItem = value;
-                if (VPNApp.SettingsManager != null)
+                if (VPNApp.SettingsManager != null && value?.Node != null)
                 {
-                    VPNApp.SettingsManager.NodeIDName = value?.Node?.NodeId ?? string.Empty;
+                    VPNApp.SettingsManager.NodeIDName = value.Node.NodeId;
                 }
 
                 HandlePropertyChanged(nameof(VmConnection.Servers_SelectedItem));
@@ -435,8 +435,11 @@ namespace Ralmelix.ViewModels
             dispatcher.Dispatcher.Invoke(() =>
             {
                 var connTime = appConnection.ConnectedTime;
-                // For example, 1h05m03s shows "01:05:03", and 5m03s shows "05:03".
-                ConnectedTimerText = connTime.ToString(appConnection.ConnectedTime.Hours > 0 ? @"hh\:mm\:ss" : @"mm\:ss");
+                // For example, 1h05m03s shows "01:05:03", 5m03s shows "05:03", and 25h05m03s
+                // shows "25:05:03".
+                ConnectedTimerText = connTime.TotalHours >= 1
+                    ? ((int)connTime.TotalHours).ToString("00") + connTime.ToString(@"\:mm\:ss")
+                    : connTime.ToString(@"mm\:ss");
                 HandlePropertyChanged(nameof(VmConnection.ConnectedTimerText));
             });
         }
@@ -494,6 +497,8 @@ namespace Ralmelix.ViewModels
 
             Servers_Items = items;
             HandlePropertyChanged(nameof(Servers_Items));
+            // Raised again now that the connected item is looked up in the new list.
+            HandlePropertyChanged(nameof(VmConnection.Servers_ConnectedItem));
             ServerListChanged?.Invoke(this, EventArgs.Empty);
         }
 
@@ -639,6 +644,9 @@ namespace Ralmelix.ViewModels
             // status is reset after the list rebuild and before the probe, which checks
             // appConnection's own state.
             this.status = ConnectionRequest.None;
+            // State events that came during the command kept Connecting or Disconnecting; the
+            // state text follows the connection again.
+            this.UpdateConnectStateText();
             _ = this.RefreshConnectRequiresElevation();
 
             // Only the switch-teardown timeout shows a dialog here.

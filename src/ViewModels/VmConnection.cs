@@ -42,11 +42,11 @@ namespace Ralmelix.ViewModels
                 // rebinding); keep the current selection instead of dropping it.
                 if (value == null && isRegroupingServers)
                     return;
-                // Saving the selection persists it as the last used node. A null selection is
-                // stored as an empty string, which matches no node when the list is restored.
+                // Saving the selection persists it as the last used node. A null selection, as
+                // while the node list is still empty, keeps the saved node for a later restore.
                 _Servers_SelectedItem = value;
-                if (VPNApp.SettingsManager != null)
-                    VPNApp.SettingsManager.NodeIDName = value?.Node?.NodeId ?? string.Empty;
+                if (VPNApp.SettingsManager != null && value?.Node != null)
+                    VPNApp.SettingsManager.NodeIDName = value.Node.NodeId;
                 HandlePropertyChanged("Servers_SelectedItem");
                 HandlePropertyChanged("Servers_ConnectedItem");
             }
@@ -284,9 +284,9 @@ namespace Ralmelix.ViewModels
             var ids = VPNApp.SettingsManager.FavoriteNodeIDNames;
             // The source is removed before the target is looked up, so the index is measured
             // without it. Example: [A,B,C], moving A after C: removing A gives [B,C], IndexOf(C)
-            // is 1, plus 1 gives 2, result [B,C,A].
+            // is 1, plus 1 gives 2, result [B,C,A]. A drop on no row moves it to the end.
             ids.Remove(source.Node.NodeId);
-            int index = ids.IndexOf(target.Node.NodeId) + (request.InsertAfter ? 1 : 0);
+            int index = target == null ? ids.Count : ids.IndexOf(target.Node.NodeId) + (request.InsertAfter ? 1 : 0);
             ids.Insert(index, source.Node.NodeId);
             VPNApp.SettingsManager.FavoriteNodeIDNames = ids;
 
@@ -420,9 +420,11 @@ namespace Ralmelix.ViewModels
             Application.Current?.Dispatcher.Invoke(() =>
             {
                 var time = appConnection.ConnectedTime;
-                // Example: 1h 2m 3s shows "01:02:03"; 5m 7s shows "05:07".
-                ConnectedTimerText = time.ToString(
-                    appConnection.ConnectedTime.Hours > 0 ? @"hh\:mm\:ss" : @"mm\:ss");
+                // Example: 1h 2m 3s shows "01:02:03"; 5m 7s shows "05:07"; 25h 2m 3s shows
+                // "25:02:03", as the hours go on past a day.
+                ConnectedTimerText = time.TotalHours >= 1
+                    ? ((int)time.TotalHours).ToString("00") + time.ToString(@"\:mm\:ss")
+                    : time.ToString(@"mm\:ss");
                 HandlePropertyChanged(nameof(ConnectedTimerText));
             });
         }
@@ -491,6 +493,8 @@ namespace Ralmelix.ViewModels
 
             Servers_Items = new ObservableCollection<ServerItem>(ordered);
             HandlePropertyChanged(nameof(Servers_Items));
+            // Raised again now that the connected row is looked up in the new list.
+            HandlePropertyChanged(nameof(Servers_ConnectedItem));
             ServerListChanged?.Invoke(this, EventArgs.Empty);
         }
 
@@ -751,6 +755,9 @@ namespace Ralmelix.ViewModels
 
             RefreshServerList();
             status = ConnectionRequest.None;
+            // State events that came during the command kept Connecting or Disconnecting; the
+            // state text follows the connection again.
+            UpdateConnectStateText();
             RefreshConnectRequiresElevation();
 
             if (timedOut)

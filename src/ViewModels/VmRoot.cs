@@ -247,12 +247,11 @@ namespace Ralmelix.ViewModels
             // Notify properties
             HandlePropertyChanged(nameof(MessageBoxVisible));
 
-            // The action runs once, on dismissal, after the box is already hidden.
-            if (MessageBoxAction != null)
-            {
-                MessageBoxAction.Invoke();
-                MessageBoxAction = null;
-            }
+            // The action runs once, on dismissal, after the box is already hidden. It is cleared
+            // first, so a box that the action shows keeps its own action.
+            var action = MessageBoxAction;
+            MessageBoxAction = null;
+            action?.Invoke();
         }
 
         public async Task Shutdown()

@@ -251,12 +251,14 @@ namespace Ralmelix.ViewModels
                 // state, which is still the old value at this point.
                 HandlePropertyChanged(nameof(ServiceAutoStart));
                 HandlePropertyChanged(nameof(ServiceAutoStartStatusLabel));
-                // The continuation runs whether the task succeeded or failed, so the flag is
-                // always cleared. It is scheduled on the context current at the time of the set,
+                // The continuation runs whether the task succeeded or failed, so a failure is
+                // captured and the flag is always cleared. It is scheduled on the context current at the time of the set,
                 // so the setter must be called from the UI thread.
                 Task.Run(() => VPNApp.ConnectionManager.LocalServiceManager.SetServiceAutoStart(value))
-                    .ContinueWith(_ =>
+                    .ContinueWith(task =>
                     {
+                        if (task.IsFaulted)
+                            ExceptionManager.CaptureException(task.Exception);
                         applyingServiceAutoStart = false;
                         HandlePropertyChanged(nameof(ServiceAutoStart));
                         HandlePropertyChanged(nameof(ServiceAutoStartStatusLabel));

@@ -488,11 +488,13 @@ namespace Ralmelix.ViewModels
                 HandlePropertyChanged(nameof(ServiceAutoStart));
                 HandlePropertyChanged(nameof(ServiceAutoStartStatusLabel));
                 // The continuation runs on the UI context captured here, whether the task
-                // succeeded or faulted. The guard is always released and the checkbox re-reads the
-                // actual service state.
+                // succeeded or faulted. A fault is captured, the guard is always released and the
+                // checkbox re-reads the actual service state.
                 Task.Run(() => VPNApp.ConnectionManager.LocalServiceManager.SetServiceAutoStart(value))
-                    .ContinueWith(_ =>
+                    .ContinueWith(task =>
                     {
+                        if (task.IsFaulted)
+                            ExceptionManager.CaptureException(task.Exception);
                         applyingServiceAutoStart = false;
                         HandlePropertyChanged(nameof(ServiceAutoStart));
                         HandlePropertyChanged(nameof(ServiceAutoStartStatusLabel));

@@ -252,10 +252,10 @@ namespace Ralmelix.ViewModels
                 }
                 else
                 {
-                    // The abandoned check may still fault. Attaching a continuation observes that
-                    // fault so it is not raised as an unobserved task exception.
+                    // The abandoned check may still fault. The continuation reads that fault, which
+                    // observes it, so it is not raised as an unobserved task exception.
                     updateCheck.ContinueWith(
-                        task => { },
+                        task => { _ = task.Exception; },
                         TaskContinuationOptions.OnlyOnFaulted);
 
                     AppUpdateData = null;

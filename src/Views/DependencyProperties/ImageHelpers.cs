@@ -1,5 +1,6 @@
 namespace Ralmelix.Views.DependencyProperties
 {
+    using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Media;
@@ -47,11 +48,19 @@ namespace Ralmelix.Views.DependencyProperties
             var image = obj as Image;
 
             // Images whose source is a bitmap, or null, are left unchanged.
-            if (image != null && image.Source is DrawingImage)
+            if (image != null && image.Source is DrawingImage source)
             {
-                // Writes back the same brush instance. WPF raises no change for an unchanged
-                // value, so this does not re-enter the callback.
-                SetDrawImageBrush(obj, e.NewValue as Brush);
+                // A drawing from resources is frozen, so the brush fills the geometry of a copy,
+                // which becomes the image's source.
+                var drawingImage = source.Clone();
+                var drawings = drawingImage.Drawing is DrawingGroup group
+                    ? group.Children.OfType<GeometryDrawing>()
+                    : new[] { drawingImage.Drawing }.OfType<GeometryDrawing>();
+                foreach (var drawing in drawings)
+                {
+                    drawing.Brush = e.NewValue as Brush;
+                }
+                image.Source = drawingImage;
             }
         }
     }

@@ -130,8 +130,8 @@ namespace Ralmelix.Views.DependencyProperties
         {
             // The metadata sets UpdateSourceTrigger.Explicit, so the bound source only receives a
             // new password when this call pushes it. It runs for each change relayed by
-            // HandlePasswordChanged.
-            BindingOperations.GetBindingExpression(obj, PasswordTextProperty).UpdateSource();
+            // HandlePasswordChanged. A box whose PasswordText is not bound has nothing to push.
+            BindingOperations.GetBindingExpression(obj, PasswordTextProperty)?.UpdateSource();
         }
 
         /// <summary>
