@@ -295,6 +295,8 @@ namespace Ralmelix.Core
 
                 if (accountData != null && accountData.IsSuccess)
                 {
+                    // A new session, so a refresh still awaiting with the old token drops its result.
+                    sessionId++;
                     AuthData = createData.AuthData;
 
                     SettingsManager.AccessToken = AuthData.AccessToken;

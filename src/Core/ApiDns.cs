@@ -290,10 +290,10 @@ namespace Ralmelix.Core
             // A default port is left out of the rewritten URL.
             if (uri.IsDefaultPort)
                 builder.Port = -1;
-            // Only up to the path is kept, with no trailing slash.
+            // Up to the path, with no trailing slash, and the query are kept.
             return new ResolvedRequest
             {
-                Url = builder.Uri.GetLeftPart(UriPartial.Path).TrimEnd('/'),
+                Url = builder.Uri.GetLeftPart(UriPartial.Path).TrimEnd('/') + uri.Query,
                 HostHeader = uri.Host
             };
         }

@@ -229,7 +229,8 @@ namespace Ralmelix.Core
 
         public static bool ExecuteLocalAppFileInHiddenWindow(string appFileName, string arguments, bool runAsAdmin = false)
         {
-            return StartLocalAppFileInHiddenWindow(appFileName, arguments, runAsAdmin) != null;
+            using (var process = StartLocalAppFileInHiddenWindow(appFileName, arguments, runAsAdmin))
+                return process != null;
         }
 
         public static System.Diagnostics.Process StartLocalAppFileInHiddenWindow(string appFileName, string arguments, bool runAsAdmin = false)

@@ -245,7 +245,8 @@ namespace Ralmelix.Core
         //Start EXE file in local directory & hide window
         public static bool ExecuteLocalAppFileInHiddenWindow(string appFileName, string arguments, bool runAsAdmin = false)
         {
-            return StartLocalAppFileInHiddenWindow(appFileName, arguments, runAsAdmin) != null;
+            using (var process = StartLocalAppFileInHiddenWindow(appFileName, arguments, runAsAdmin))
+                return process != null;
         }
 
         //Start EXE file in local directory & hide window
@@ -307,7 +308,7 @@ namespace Ralmelix.Core
         {
             try
             {
-                var process = Process.Start(new ProcessStartInfo()
+                using var process = Process.Start(new ProcessStartInfo()
                     {
                         FileName = GetAppFilePath(),
                         UseShellExecute = true,

@@ -40,7 +40,7 @@ namespace Ralmelix.Core
 
         public static object GetRegistryValue(string keyPath, string keyName)
         {
-            var registryKey = GetRegistryKey(keyPath);
+            using var registryKey = GetRegistryKey(keyPath);
             if(registryKey == null)
             {
                 return null;

@@ -654,10 +654,10 @@ namespace Ralmelix.Core
         /// </summary>
         private static async Task<bool> EnsureGeoAllDatabaseAsync(RoutingMode routingMode, List<string> smartCountries)
         {
-            // Only smart routing with at least one country other than "cn" needs the downloaded
-            // database; "cn" alone is covered by the built-in one.
+            // Only smart routing with at least one country other than "cn" (in either case) needs
+            // the downloaded database; "cn" alone is covered by the built-in one.
             bool needsDatabase = routingMode == RoutingMode.Smart &&
-                smartCountries.Any(c => c != "cn");
+                smartCountries.Any(c => !string.Equals(c, "cn", StringComparison.OrdinalIgnoreCase));
             if (!needsDatabase)
             {
                 return true;

@@ -55,6 +55,7 @@ public class ApiDnsTests
         Assert.Equal(Ip(1, 2), store.Stored());
         var request = dns.ApplyResolvedAddress(Url);
         Assert.Equal(("https://192.0.2.1/v1/config", Host), (request.Url, request.HostHeader));
+        Assert.Equal("https://192.0.2.1/v1/config?lang=en", dns.ApplyResolvedAddress(Url + "?lang=en").Url);
 
         await dns.ResolveAsync(Host);
         await dns.ResolveAsync("other.example");
