@@ -524,7 +524,7 @@ namespace Ralmelix
             mainVm.ShowSettings(null);
 
             // Step 2: build a sample update dialog and open it through the host dialog overlay.
-            var upd = new AppUpdateData2
+            var upd = new AppUpdateOffer
             {
               Title   = "A new version is available",
               Text    = "Ralmelix VPN has a new version with performance improvements and bug fixes.",

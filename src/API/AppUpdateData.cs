@@ -3,18 +3,18 @@ using Newtonsoft.Json;
 namespace Ralmelix.API
 {
     /// <summary>
-    /// Update notice that comes with the account data: builds lower than ForBuildsLowerThen are offered an update.
+    /// Update notice that comes with the account data: builds lower than ForBuildsLowerThan are offered an update.
     /// </summary>
     public class AppUpdateData
     {
         [JsonPropertyAttribute("for_builds_lower_then")]
-        public int ForBuildsLowerThen { get; set; }
+        public int ForBuildsLowerThan { get; set; }
     }
 
     /// <summary>
     /// The application update offered by the update check.
     /// </summary>
-    public class AppUpdateData2
+    public class AppUpdateOffer
     {
         [JsonPropertyAttribute("title")]
         public string Title { get; set; }

@@ -19,7 +19,7 @@ namespace Ralmelix.API
     /// <summary>
     /// The token pair in the login-with-token reply, which names its fields in camel case.
     /// </summary>
-    public class AuthData2
+    public class LoginTokenAuthData
     {
         [JsonPropertyAttribute("accessToken")]
         public string AccessToken { get; set; }

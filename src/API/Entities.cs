@@ -295,7 +295,7 @@ namespace Ralmelix.API
     public class AppUpdatesWithFilesMethodData : ApiResponse
     {
         [JsonPropertyAttribute("app")]
-        public AppUpdateData2 App { get; set; }
+        public AppUpdateOffer App { get; set; }
 
         [JsonPropertyAttribute("files")]
         public AppUpdateFile[] Files { get; set; }
@@ -385,7 +385,7 @@ namespace Ralmelix.API
     public class LoginWithTokenMethodData : ApiResponse
     {
         [JsonPropertyAttribute("auth")]
-        public AuthData2 AuthData { get; set; }
+        public LoginTokenAuthData AuthData { get; set; }
 
         public override bool HasData
         {

@@ -55,8 +55,8 @@ namespace Ralmelix.Core
         public bool HasAppUpdate()
         {
             // The update applies only when this build is strictly below the threshold. For
-            // example, build 120 with ForBuildsLowerThen 121 gets it, but build 121 does not.
-            return appUpdateData != null && this.AppBuild < appUpdateData.ForBuildsLowerThen;
+            // example, build 120 with ForBuildsLowerThan 121 gets it, but build 121 does not.
+            return appUpdateData != null && this.AppBuild < appUpdateData.ForBuildsLowerThan;
         }
 
         private Account account;

@@ -49,12 +49,12 @@ namespace Ralmelix.Core
         }
 
         /// <summary>
-        /// The comparison is strict. With AppBuild 120, ForBuildsLowerThen 121 reports an update
+        /// The comparison is strict. With AppBuild 120, ForBuildsLowerThan 121 reports an update
         /// and 120 does not. Null update data never reports one.
         /// </summary>
         public bool HasAppUpdate()
         {
-            return appUpdateData != null && AppBuild < appUpdateData.ForBuildsLowerThen;
+            return appUpdateData != null && AppBuild < appUpdateData.ForBuildsLowerThan;
         }
 
         public Ralmelix.API.Account? Account

@@ -223,7 +223,7 @@ namespace Ralmelix.ViewModels
             }
         }
 
-        public AsyncCommand<AppUpdateData2> CheckForUpdatesNowCommand { get; }
+        public AsyncCommand<AppUpdateOffer> CheckForUpdatesNowCommand { get; }
 
         public string DebugLogStatusLabel
         {
@@ -429,7 +429,7 @@ namespace Ralmelix.ViewModels
         /// A null result means either no update or a failed request. The flag, reset on each run,
         /// lets the follow-up tell the two apart.
         /// </summary>
-        private async Task<AppUpdateData2> CheckForAppUpdateNow(object parameter)
+        private async Task<AppUpdateOffer> CheckForAppUpdateNow(object parameter)
         {
             manualUpdateCheckFailed = false;
             try
@@ -445,7 +445,7 @@ namespace Ralmelix.ViewModels
             }
         }
 
-        private void AfterCheckForAppUpdateNow(AppUpdateData2 appUpdate)
+        private void AfterCheckForAppUpdateNow(AppUpdateOffer appUpdate)
         {
             // The view model may be disposed while the request is pending, so nothing is shown
             // afterwards.
@@ -491,7 +491,7 @@ namespace Ralmelix.ViewModels
             BypassDomains_AcceptCommand = new ActionCommand(Cmd_AcceptBypassDomains);
             SmartRouting_ShowCommand = new ActionCommand(Cmd_ShowSmartRouting);
             SmartRouting_AcceptCommand = new ActionCommand(Cmd_AcceptSmartRouting);
-            CheckForUpdatesNowCommand = new AsyncCommand<AppUpdateData2>(CheckForAppUpdateNow, AfterCheckForAppUpdateNow);
+            CheckForUpdatesNowCommand = new AsyncCommand<AppUpdateOffer>(CheckForAppUpdateNow, AfterCheckForAppUpdateNow);
             BypassDomainsText = string.Join(", ", VPNApp.SettingsManager.BypassDomains);
             ResolveBypassLocally = VPNApp.SettingsManager.ResolveBypassLocally;
             // Fills the labels and the database update state once from current settings, before

@@ -74,7 +74,7 @@ namespace Ralmelix.ViewModels
             SmartRouting_ShowCommand = new ActionCommand(Cmd_ShowSmartRouting);
             SmartRouting_AcceptCommand = new ActionCommand(Cmd_AcceptSmartRouting);
 
-            CheckForUpdatesNowCommand = new AsyncCommand<AppUpdateData2>(CheckForAppUpdateNow, AfterCheckForAppUpdateNow);
+            CheckForUpdatesNowCommand = new AsyncCommand<AppUpdateOffer>(CheckForAppUpdateNow, AfterCheckForAppUpdateNow);
 
             // The bypass text and flag are loaded only here, not when the dialog opens. Unsaved
             // edits therefore stay in the box after the dialog is dismissed without accepting.
@@ -116,7 +116,7 @@ namespace Ralmelix.ViewModels
 
         private bool manualUpdateCheckFailed;
 
-        private async Task<AppUpdateData2> CheckForAppUpdateNow(object parameter)
+        private async Task<AppUpdateOffer> CheckForAppUpdateNow(object parameter)
         {
             // The flag is reset before each check. AfterCheckForAppUpdateNow uses it to tell a
             // failure from "no update", since both return null.
@@ -136,7 +136,7 @@ namespace Ralmelix.ViewModels
             }
         }
 
-        private void AfterCheckForAppUpdateNow(AppUpdateData2 appUpdate)
+        private void AfterCheckForAppUpdateNow(AppUpdateOffer appUpdate)
         {
             // The check may finish after Dispose, in which case no dialog or message is shown.
             if (disposed)
@@ -460,7 +460,7 @@ namespace Ralmelix.ViewModels
             }
         }
 
-        public AsyncCommand<AppUpdateData2> CheckForUpdatesNowCommand { get; }
+        public AsyncCommand<AppUpdateOffer> CheckForUpdatesNowCommand { get; }
 
         public string DebugLogStatusLabel
         {

@@ -14,7 +14,7 @@ namespace Ralmelix.ViewModels
     /// </summary>
     public class VmUpdateDialog : PropertyChangedHandler
     {
-        private AppUpdateData2 appUpdateData;
+        private AppUpdateOffer appUpdateData;
         private Action hideDialog;
 
         public ICommand DownloadCommand { get; }
@@ -38,7 +38,7 @@ namespace Ralmelix.ViewModels
         public Action<string> ShowError { get; set; } = VPNApp.ShowErrorDialog;
 
 
-        public VmUpdateDialog(AppUpdateData2 appUpdateData, Action hideDialog)
+        public VmUpdateDialog(AppUpdateOffer appUpdateData, Action hideDialog)
         {
             this.appUpdateData = appUpdateData;
             this.hideDialog = hideDialog;
