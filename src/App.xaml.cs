@@ -283,26 +283,26 @@ namespace Ralmelix
           // These are background threads, so they never keep the process alive. Because the events
           // are auto-reset, each Set wakes exactly one wait, and Invoke runs the action on the UI
           // thread.
-          var t1 = new Thread((o) =>
+          var showWindowListener = new Thread((o) =>
           {
             while (singleInstanceEvent.WaitOne())
             {
               Dispatcher.Invoke(ShowWindow);
             }
           }) { IsBackground = true };
-          t1.Start();
+          showWindowListener.Start();
         }
 
         if (quitInstanceEvent != null)
         {
-          var t2 = new Thread((o) =>
+          var quitListener = new Thread((o) =>
           {
             while (quitInstanceEvent.WaitOne())
             {
               Dispatcher.Invoke(Shutdown);
             }
           }) { IsBackground = true };
-          t2.Start();
+          quitListener.Start();
         }
 
         DnsApi.FlushDNS();
@@ -396,7 +396,7 @@ namespace Ralmelix
 
       // ── Helper for views that open inside the settings page ────
 
-      System.Windows.Controls.UserControl PreSetSettings(Action<ViewModels.VmSettings>? openDialog)
+      System.Windows.Controls.UserControl ShowSettingsView(Action<ViewModels.VmSettings>? openDialog)
       {
         screenshotRoot.ShowMainView();
         screenshotRoot.MainViewModel.ShowSettings(openDialog);
@@ -437,7 +437,7 @@ namespace Ralmelix
 
         // ── General settings – default scroll (top) ────────────
         ("settings_general.png",
-          () => PreSetSettings(null),
+          () => ShowSettingsView(null),
           null,
           "Settings container (top)",
           CaptureDefault),
@@ -445,7 +445,7 @@ namespace Ralmelix
         // ── General settings – scrolled down ────────────
         // A large offset clamps to the actual ScrollViewer extent.
         ("settings_general_scrolled.png",
-          () => PreSetSettings(null),
+          () => ShowSettingsView(null),
           null,
           "Settings container (scrolled)",
           (control, path) => Core.ScreenshotExporter.CaptureScrolledTo(control, path, 999999d, 1080, 748)),
@@ -478,7 +478,7 @@ namespace Ralmelix
           {
             // Wait until the smart routing list has finished loading.
             ViewModels.VmSettings? settingsVm = null;
-            var finalSettings = PreSetSettings(vm =>
+            var finalSettings = ShowSettingsView(vm =>
             {
               settingsVm = vm;
               vm.SmartRouting_ShowCommand.Execute(null);
@@ -494,21 +494,21 @@ namespace Ralmelix
 
         // ── Settings – Bypass domains ───────────────────────────
         ("settings_bypass.png",
-          () => PreSetSettings(vm => vm.BypassDomains_ShowCommand.Execute(null)),
+          () => ShowSettingsView(vm => vm.BypassDomains_ShowCommand.Execute(null)),
           null,
           "Settings → Bypass domains",
           CaptureDefault),
 
         // ── Settings – MTU ───────────────────────────────────────
         ("settings_mtu.png",
-          () => PreSetSettings(vm => vm.Mtu_ShowCommand.Execute(null)),
+          () => ShowSettingsView(vm => vm.Mtu_ShowCommand.Execute(null)),
           null,
           "Settings → MTU",
           CaptureDefault),
 
         // ── Settings – Debug logging ────────────────────────────
         ("settings_debuglog.png",
-          () => PreSetSettings(vm => vm.DebugLog_ShowCommand.Execute(null)),
+          () => ShowSettingsView(vm => vm.DebugLog_ShowCommand.Execute(null)),
           null,
           "Settings → Debug log",
           CaptureDefault),
@@ -606,13 +606,13 @@ namespace Ralmelix
           }
         }
 
-        foreach ((var file, var open, var init, var label, var capture) in captures)
+        foreach ((var file, var open, var preCapture, var label, var capture) in captures)
         {
           var path = Path.Combine(outputFolder, file);
           try
           {
             var view = open();
-            init?.Invoke(view);
+            preCapture?.Invoke(view);
             capture(view, path);
             LogScreenshot($"Saved: {path}  ({label})");
           }
