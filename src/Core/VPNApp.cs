@@ -98,7 +98,7 @@ namespace Ralmelix.Core
             // IsInitialized false and ConnectionManager null.
             if (settingsLoadResult == SettingsManager.LoadResult.Unreadable)
             {
-                MessageBox.Show(string.Format(PrepareBrandedString(Strings.AppSettingsUnreadableErrorDialogText), (object)SettingsManager.LastLoadError),
+                MessageBox.Show(string.Format(PrepareBrandedString(Strings.AppSettingsUnreadableErrorDialogText), SettingsManager.LastLoadError),
                     Strings.AppSettingsUnreadableErrorDialogTitle, MessageBoxButton.OK, MessageBoxImage.Hand);
                 Application.Current.Shutdown();
                 return;
@@ -325,13 +325,13 @@ namespace Ralmelix.Core
 
         public static void DetectCulture()
         {
-            CultureInfo uiCultureCode = Thread.CurrentThread.CurrentUICulture;
+            CultureInfo uiCulture = Thread.CurrentThread.CurrentUICulture;
             // Chinese UI cultures map to zh-TW for CHT and to zh-CN otherwise; every other
             // language maps to en-US. The result is persisted through SwitchCulture.
-            switch (uiCultureCode.TwoLetterISOLanguageName)
+            switch (uiCulture.TwoLetterISOLanguageName)
             {
                 case "zh":
-                    switch (uiCultureCode.ThreeLetterWindowsLanguageName)
+                    switch (uiCulture.ThreeLetterWindowsLanguageName)
                     {
                         case "CHT":
                             SwitchCulture("zh-TW");
@@ -409,8 +409,7 @@ namespace Ralmelix.Core
             {
                 // True only when an elevated service start or install was launched. The 3 s pause
                 // gives the service time to come up before the connect request.
-                bool recentlyRunningServiceStatus = ValidateLocalServiceIsOkAndRetryAfterDelay();
-                if (recentlyRunningServiceStatus)
+                if (ValidateLocalServiceIsOkAndRetryAfterDelay())
                 {
                     await Task.Delay(3000);
                 }
@@ -540,11 +539,11 @@ namespace Ralmelix.Core
                         };
 
                         // Initial connection attempt
-                        const int maxInitialRetries = 3; // Initial attempt + 2 retries
+                        const int maxStartAttempts = 3; // Initial attempt + 2 retries
                         int retryCount = 0;
 
                         // Sequential retry mechanism
-                        while (retryCount < maxInitialRetries)
+                        while (retryCount < maxStartAttempts)
                         {
                             if (session != accountSession)
                             {
@@ -582,8 +581,7 @@ namespace Ralmelix.Core
                                 continue;
                             }
 
-                            bool recentlyRunningServiceStatus2 = ValidateLocalServiceIsOkAndRetryAfterDelay();
-                            if (recentlyRunningServiceStatus2)
+                            if (ValidateLocalServiceIsOkAndRetryAfterDelay())
                             {
                                 await Task.Delay(3000);
                                 retryCount++;
@@ -762,13 +760,13 @@ namespace Ralmelix.Core
             // Set comparison ignores order, case and duplicates. For example, sent {"cn","jp"} and
             // applied {"JP","CN","jp"} match. A service that reports no country list is treated as
             // having applied only "cn".
-            bool applicationBehindStaleEvent =
+            bool countriesMismatch =
                 !new HashSet<string>(appliedCountries ?? new[] { "cn" }, StringComparer.OrdinalIgnoreCase)
                     .SetEquals(smartCountries);
-            bool domainSuffixBehindStaleEvent =
+            bool domainSuffixMismatch =
                 appliedSuffix.HasValue ? appliedSuffix.Value != smartDomainSuffixEnabled : !smartDomainSuffixEnabled;
 
-            if (!applicationBehindStaleEvent && !domainSuffixBehindStaleEvent)
+            if (!countriesMismatch && !domainSuffixMismatch)
             {
                 return true;
             }
@@ -778,7 +776,7 @@ namespace Ralmelix.Core
                 : string.Format(Strings.SmartCountryAppliedMismatchWarningText, FormatCountryList(smartCountries), FormatCountryList(appliedCountries));
             // When the countries match, only the domain-suffix flag differs, so the
             // suffix-specific text replaces the country text.
-            if (!applicationBehindStaleEvent)
+            if (!countriesMismatch)
                 appliedText = Strings.SmartCountryAppliedSuffixMismatchText;
             bool dropTheConnection = InvokeOnMainThreadWithResult(() => CustomMessageBox.ShowYesNo(
                 appliedText,
@@ -979,12 +977,12 @@ namespace Ralmelix.Core
         /// </summary>
         public static void InvokeOnMainThread(Action callback)
         {
-            var _application = Application.Current;
-            if (_application?.Dispatcher != null)
+            var application = Application.Current;
+            if (application?.Dispatcher != null)
             {
                 try
                 {
-                    _application.Dispatcher.Invoke(() => { callback(); });
+                    application.Dispatcher.Invoke(() => { callback(); });
                 }
                 catch
                 {
@@ -1000,12 +998,12 @@ namespace Ralmelix.Core
         /// </summary>
         public static T InvokeOnMainThreadWithResult<T>(Func<T> callback)
         {
-            var _application = Application.Current;
-            if (_application?.Dispatcher != null)
+            var application = Application.Current;
+            if (application?.Dispatcher != null)
             {
                 try
                 {
-                    return _application.Dispatcher.Invoke(() => { return callback(); });
+                    return application.Dispatcher.Invoke(() => { return callback(); });
                 }
                 catch
                 {
