@@ -617,12 +617,12 @@ namespace Ralmelix.Core
             {
                 // A host with nothing cached is only restarted when it was abandoned and no
                 // resolution is running for it.
-                var was_cached = cache.Remove(hostname);
-                if (!was_cached && !abandoned.Contains(hostname))
+                var wasCached = cache.Remove(hostname);
+                if (!wasCached && !abandoned.Contains(hostname))
                     return;
                 // For an abandoned host with nothing cached, a run already in flight is left to
                 // finish rather than restarted.
-                if (!was_cached)
+                if (!wasCached)
                 {
                     if (inFlight.Contains(hostname))
                         return;
@@ -1129,10 +1129,10 @@ namespace Ralmelix.Core
                 try
                 {
                     // A proof that throws is a proof that failed - the next address is still offered.
-                    string proof_url;
-                    lock (gate) serviceUrls.TryGetValue(hostname, out proof_url);
+                    string proofUrl;
+                    lock (gate) serviceUrls.TryGetValue(hostname, out proofUrl);
                     // Without a remembered URL the proof goes to the bare host over HTTPS.
-                    ok = await prove(proof_url ?? ("https://" + hostname), address).ConfigureAwait(false);
+                    ok = await prove(proofUrl ?? ("https://" + hostname), address).ConfigureAwait(false);
                 }
                 catch (Exception error)
                 {

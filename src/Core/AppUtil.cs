@@ -269,8 +269,7 @@ namespace Ralmelix.Core
                 }
 
                 startInfo.Arguments = arguments;
-                var process = Process.Start(startInfo);
-                return process;
+                return Process.Start(startInfo);
             }
             catch (Win32Exception e) when (e.NativeErrorCode == ERROR_CANCELLED)
             {

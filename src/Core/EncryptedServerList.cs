@@ -43,15 +43,15 @@ namespace Ralmelix.Core
             var data = Encoding.UTF8.GetBytes(plaintext);
             // For encryption the output size covers the plaintext plus the 16-byte tag, which
             // DoFinal appends.
-            var sealed_ = new byte[cipher.GetOutputSize(data.Length)];
-            int length = cipher.ProcessBytes(data, 0, data.Length, sealed_, 0);
-            cipher.DoFinal(sealed_, length);
+            var ciphertextAndTag = new byte[cipher.GetOutputSize(data.Length)];
+            int length = cipher.ProcessBytes(data, 0, data.Length, ciphertextAndTag, 0);
+            cipher.DoFinal(ciphertextAndTag, length);
 
             // Blob layout is nonce(12), then ciphertext, then tag(16): a 100-byte plaintext gives
             // a 128-byte blob before base64.
-            var blob = new byte[NonceSize + sealed_.Length];
+            var blob = new byte[NonceSize + ciphertextAndTag.Length];
             Buffer.BlockCopy(nonce, 0, blob, 0, NonceSize);
-            Buffer.BlockCopy(sealed_, 0, blob, NonceSize, sealed_.Length);
+            Buffer.BlockCopy(ciphertextAndTag, 0, blob, NonceSize, ciphertextAndTag.Length);
             return new EncryptedServerList
             {
                 Iterations = iterations,

@@ -20,8 +20,7 @@ namespace Ralmelix.Core
             if (!string.IsNullOrEmpty(keyPath))
             {
                 // Null when the subkey does not exist; an empty path returns the base key itself.
-                var key = localMachineRegistry.OpenSubKey(keyPath);
-                return key;
+                return localMachineRegistry.OpenSubKey(keyPath);
             }
 
             return localMachineRegistry;

@@ -6,11 +6,11 @@ namespace Ralmelix.Core.Utils
 {
 	public static class EnumerableHelper<E>
 	{
-		static Random r;
+		static Random random;
 
 		static EnumerableHelper()
 		{
-			r = new Random();
+			random = new Random();
 		}
 
 		/// <summary>
@@ -26,7 +26,7 @@ namespace Ralmelix.Core.Utils
 			if (input == null || input.Count() == 0)
 				return default(T);
 
-			return input.ElementAt(r.Next(input.Count()));
+			return input.ElementAt(random.Next(input.Count()));
 		}
 	}
 
