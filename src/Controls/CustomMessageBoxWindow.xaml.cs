@@ -38,7 +38,7 @@ namespace Ralmelix.Controls
         internal string OkButtonText
         {
             get { return Label_Ok.Content.ToString(); }
-            set { if (!string.IsNullOrEmpty(value)) Label_Ok.Content = TryAddKeyboardAccellerator(value);  }
+            set { if (!string.IsNullOrEmpty(value)) Label_Ok.Content = TryAddKeyboardAccelerator(value);  }
         }
         /// <summary>
         /// The Text of the Cancel button
@@ -46,7 +46,7 @@ namespace Ralmelix.Controls
         internal string CancelButtonText
         {
             get { return Label_Cancel.Content.ToString(); }
-            set { if (!string.IsNullOrEmpty(value)) Label_Cancel.Content = TryAddKeyboardAccellerator(value); }
+            set { if (!string.IsNullOrEmpty(value)) Label_Cancel.Content = TryAddKeyboardAccelerator(value); }
         }
         /// <summary>
         /// Like OK and Cancel, an empty or null value keeps the current label.
@@ -54,12 +54,12 @@ namespace Ralmelix.Controls
         internal string YesButtonText
         {
             get { return Label_Yes.Content.ToString(); }
-            set { if (!string.IsNullOrEmpty(value)) Label_Yes.Content = TryAddKeyboardAccellerator(value);  }
+            set { if (!string.IsNullOrEmpty(value)) Label_Yes.Content = TryAddKeyboardAccelerator(value);  }
         }
         internal string NoButtonText
         {
             get { return Label_No.Content.ToString(); }
-            set { if (!string.IsNullOrEmpty(value)) Label_No.Content = TryAddKeyboardAccellerator(value); }
+            set { if (!string.IsNullOrEmpty(value)) Label_No.Content = TryAddKeyboardAccelerator(value); }
         }
         public bool RequiresAdminRights { get; set; }
 
@@ -123,7 +123,7 @@ namespace Ralmelix.Controls
         /// <summary>
         /// Shows appropriate buttons depends of <see cref="MessageBoxButton"/>
         /// </summary>
-        /// <param name="button">enum value of MesageBoxButton</param>
+        /// <param name="button">enum value of MessageBoxButton</param>
         private void DisplayButtons(MessageBoxButton button)
         {
             // Each case sets all four buttons and gives focus to the first visible one. Any
@@ -312,7 +312,7 @@ namespace Ralmelix.Controls
         /// </summary>
         /// <param name="input">Keyboard accelerator text to process</param>
         /// <returns>Processed keyboard accelerator text</returns>
-        internal static string TryAddKeyboardAccellerator(string input)
+        internal static string TryAddKeyboardAccelerator(string input)
         {
             // In WPF label content an underscore marks the access key. With none present, the
             // first letter is made the accelerator: "Connect" becomes "_Connect", and "Con_nect"

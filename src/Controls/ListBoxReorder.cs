@@ -7,7 +7,7 @@ namespace Ralmelix.Controls
 {
     /// <summary>
     /// Drag + drop reordering for any <see cref="ListBox"/>. Reorder is
-    /// delegated: <c>ListBoxReorder.Command</c> is called with a
+    /// delegated: <c>ListBoxReorderHelper.Command</c> is called with a
     /// <see cref="ListBoxReorderRequest"/>.
     /// </summary>
     public static class ListBoxReorderHelper

@@ -22,29 +22,29 @@ namespace Ralmelix.Controls
 
         public RingDecoratorControl()
         {
-            this.Rings.CollectionChanged += MyContent_CollectionChanged;
+            this.Rings.CollectionChanged += Rings_CollectionChanged;
         }
 
         /// <summary>
         /// Only Add and Remove are mirrored into Children; other collection actions change nothing
         /// on the canvas.
         /// </summary>
-        private void MyContent_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        private void Rings_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
-                    foreach (RingElement rd in e.NewItems)
+                    foreach (RingElement ring in e.NewItems)
                     {
-                        this.Children.Add(MakeRing(rd));
+                        this.Children.Add(MakeRing(ring));
                     }
                     break;
                 case NotifyCollectionChangedAction.Remove:
-                    foreach (RingElement rd in e.OldItems)
+                    foreach (RingElement ring in e.OldItems)
                     {
                         // A removed ring is no longer redrawn, so a later change can't add it back.
-                        rd.RedrawCallback = null;
-                        this.Children.Remove(rd.Element);
+                        ring.RedrawCallback = null;
+                        this.Children.Remove(ring.Element);
                     }
                     break;
             }
@@ -56,32 +56,32 @@ namespace Ralmelix.Controls
             return base.MeasureOverride(constraint);
         }
 
-        private Path MakeRing(RingElement cd)
+        private Path MakeRing(RingElement ring)
         {
 
             var group = new GeometryGroup();
             // Angle between neighbours, e.g. 6 circles give pi/3 (60 degrees). The first circle
             // sits at RingCenter.X + RingRadius. With 0 circles the loop never runs and the ring
             // is empty.
-            double slice = (2.0 * System.Math.PI) / cd.NumCircles;
+            double slice = (2.0 * System.Math.PI) / ring.NumCircles;
             double angle = 0;
-            for (int i = 0; i < cd.NumCircles; i++)
+            for (int i = 0; i < ring.NumCircles; i++)
             {
-                var dX = System.Math.Cos(angle) * cd.RingRadius;
-                var dY = System.Math.Sin(angle) * cd.RingRadius;
+                var dX = System.Math.Cos(angle) * ring.RingRadius;
+                var dY = System.Math.Sin(angle) * ring.RingRadius;
                 
-                var c = new EllipseGeometry(new Point(cd.RingCenter.X + dX, cd.RingCenter.Y + dY), cd.CircleRadius, cd.CircleRadius);
+                var c = new EllipseGeometry(new Point(ring.RingCenter.X + dX, ring.RingCenter.Y + dY), ring.CircleRadius, ring.CircleRadius);
                 // Only the radius and the fill are bound. Centre positions are fixed here, so
                 // changes to ring radius, centre or count need RedrawCallback.
                 BindingOperations.SetBinding(c, EllipseGeometry.RadiusXProperty, new Binding
                 {
-                    Source = cd,
+                    Source = ring,
                     Path = new PropertyPath("CircleRadius"),
                     Mode = BindingMode.OneWay
                 });
                 BindingOperations.SetBinding(c, EllipseGeometry.RadiusYProperty, new Binding
                 {
-                    Source = cd,
+                    Source = ring,
                     Path = new PropertyPath("CircleRadius"),
                     Mode = BindingMode.OneWay
                 });
@@ -93,29 +93,29 @@ namespace Ralmelix.Controls
 
             var path = new Path()
             {
-                Fill = cd.Fill,
+                Fill = ring.Fill,
                 Data = group,
                 Stroke = null
             };
             BindingOperations.SetBinding(path, Path.FillProperty, new Binding
             {
-                Source = cd,
+                Source = ring,
                 Path = new PropertyPath("Fill"),
                 Mode = BindingMode.OneWay
             });
-            cd.Element = path;
-            cd.RedrawCallback = RedrawRing;
+            ring.Element = path;
+            ring.RedrawCallback = RedrawRing;
             return path;
         }
 
-        private void RedrawRing(RingElement cc)
+        private void RedrawRing(RingElement ring)
         {
-            var path = cc.Element;
+            var path = ring.Element;
             this.Children.Remove(path);
             // Only the old path's own bindings go; the ones set on the ring element stay.
             BindingOperations.ClearAllBindings(path);
             // The rebuilt path is appended, so it is drawn above the other rings from now on.
-            this.Children.Add(MakeRing(cc));
+            this.Children.Add(MakeRing(ring));
         }
     }
 }

@@ -61,11 +61,7 @@ namespace Ralmelix.Controls
             set => SetValue(RingCenterProperty, value);
         }
 
-        /// <summary>
-        /// The field name differs from the registered name "RingRadius"; XAML, bindings and styles
-        /// use the registered name, which must stay equal to the wrapper's name.
-        /// </summary>
-        public static readonly DependencyProperty DisplacementProperty = DependencyProperty.Register(
+        public static readonly DependencyProperty RingRadiusProperty = DependencyProperty.Register(
             "RingRadius",
             typeof(double),
             typeof(RingElement),
@@ -74,8 +70,8 @@ namespace Ralmelix.Controls
 
         public double RingRadius
         {
-            get => (double)GetValue(DisplacementProperty);
-            set => SetValue(DisplacementProperty, value);
+            get => (double)GetValue(RingRadiusProperty);
+            set => SetValue(RingRadiusProperty, value);
         }
 
         /// <summary>

@@ -85,8 +85,8 @@ namespace Ralmelix.Controls
             {
                 // Each step away from the centre scales by 0.7: distance 1 gives 0.7, distance 2
                 // gives 0.49.
-                double size = Math.Pow(0.7, power);
-                el.SetValue(FrameworkElement.LayoutTransformProperty, new ScaleTransform(size, size));
+                double scale = Math.Pow(0.7, power);
+                el.SetValue(FrameworkElement.LayoutTransformProperty, new ScaleTransform(scale, scale));
             };
             for (var i = 0; i < InternalChildren.Count; i++)
             {

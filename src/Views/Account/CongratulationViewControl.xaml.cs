@@ -3,7 +3,7 @@ using System.Windows.Controls;
 namespace Ralmelix.Views.Account
 {
 	/// <summary>
-	/// Interaction logic for CongratulationsViewControl.xaml
+	/// Interaction logic for CongratulationViewControl.xaml
 	/// </summary>
 	public partial class CongratulationViewControl : UserControl
 	{
