@@ -185,7 +185,7 @@ namespace Ralmelix.ViewModels
             dialogControls.ShowDialog(control);
         }
 
-        private Task<NetworkActionResult> Cmd_BindEmail_SendCodeAsync(object a)
+        private Task<NetworkActionResult> Cmd_BindEmail_SendCodeAsync(object parameter)
         {
             // A blank email fails locally with Failure and makes no request.
             // PostBindEmail_SendCode then shows the generic send-code error.
@@ -278,7 +278,7 @@ namespace Ralmelix.ViewModels
             HandlePropertyChanged(nameof(BindReferrer_HintVisible));
         }
 
-        private Task<NetworkActionResult> Cmd_BindReferrer_BindAsync(object a)
+        private Task<NetworkActionResult> Cmd_BindReferrer_BindAsync(object parameter)
         {
             var code = (BindReferrer_Code ?? string.Empty).Trim();
             if (string.IsNullOrEmpty(code))

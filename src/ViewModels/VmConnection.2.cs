@@ -264,7 +264,7 @@ namespace Ralmelix.ViewModels
                 VPNApp.SettingsManager.PropertyChanged += SettingsManager_PropertyChanged;
             }
             // Builds the list before the command exists, and the initial state text is taken from
-            // appConnection because status is still None.
+            // appConnection because pendingRequest is still None.
             this.RefreshServerList();
 
             this.ConnectCommand = new AsyncCommand<bool>(PerformConnectDisconnect, PreConnectDisconnect, PostConnectDisconnect);
@@ -553,7 +553,7 @@ namespace Ralmelix.ViewModels
         /// Set in PreConnectDisconnect, read by PerformConnectDisconnect and
         /// UpdateConnectStateText, and reset to None in PostConnectDisconnect.
         /// </summary>
-        ConnectionRequest status;
+        ConnectionRequest pendingRequest;
         ServerItem switchTarget;
         bool switchTeardownTimedOut;
 
@@ -563,19 +563,19 @@ namespace Ralmelix.ViewModels
             // Switch is checked before IsConnected, because a switch starts while still connected.
             if (this.switchTarget != null)
             {
-                status = ConnectionRequest.Switch;
+                pendingRequest = ConnectionRequest.Switch;
                 ConnectionState = ConnectionState.Connecting;
                 ConnectRequiresElevation = false;
                 ServiceRecoveryFailed = false;
             }
             else if (IsConnected)
             {
-                status = ConnectionRequest.Disconnect;
+                pendingRequest = ConnectionRequest.Disconnect;
                 ConnectionState = ConnectionState.Disconnecting;
             }
             else
             {
-                status = ConnectionRequest.Connect;
+                pendingRequest = ConnectionRequest.Connect;
                 ConnectionState = ConnectionState.Connecting;
                 ConnectRequiresElevation = false;
                 // Elevation and recovery notices are hidden while an attempt is in progress.
@@ -591,7 +591,7 @@ namespace Ralmelix.ViewModels
             {
                 var actionResult = false;
 
-                switch (status)
+                switch (pendingRequest)
                 {
                     case ConnectionRequest.Connect:
                         // With nothing selected, the connect reports false without calling
@@ -641,9 +641,9 @@ namespace Ralmelix.ViewModels
             this.switchTeardownTimedOut = false;
 
             RefreshServerList();
-            // status is reset after the list rebuild and before the probe, which checks
+            // pendingRequest is reset after the list rebuild and before the probe, which checks
             // appConnection's own state.
-            this.status = ConnectionRequest.None;
+            this.pendingRequest = ConnectionRequest.None;
             // State events that came during the command kept Connecting or Disconnecting; the
             // state text follows the connection again.
             this.UpdateConnectStateText();
@@ -660,11 +660,11 @@ namespace Ralmelix.ViewModels
         {
             // A pending request overrides the reported state, so the UI shows Connecting or
             // Disconnecting until the command finishes.
-            if (status == ConnectionRequest.Connect || status == ConnectionRequest.Switch)
+            if (pendingRequest == ConnectionRequest.Connect || pendingRequest == ConnectionRequest.Switch)
             {
                 ConnectionState = ConnectionState.Connecting;
             }
-            else if (status == ConnectionRequest.Disconnect)
+            else if (pendingRequest == ConnectionRequest.Disconnect)
             {
                 ConnectionState = ConnectionState.Disconnecting;
             }
@@ -701,14 +701,14 @@ namespace Ralmelix.ViewModels
                 appConnection.AllowIntranet = allowIntranet;
             }, this.dialogControls.HideDialog, this.dialogControls.GoToSmartRoutingSettings);
 
-            RoutingMode outerModeValue;
+            RoutingMode currentMode;
             switch (appConnection.SelectedRoutingMode)
             {
                 case RoutingMode.Smart:
-                    outerModeValue = RoutingMode.Smart;
+                    currentMode = RoutingMode.Smart;
                     break;
                 case RoutingMode.Global:
-                    outerModeValue = RoutingMode.Global;
+                    currentMode = RoutingMode.Global;
                     break;
                 // The dialog can only open with Smart or Global active; any other mode throws
                 // here.
@@ -716,7 +716,7 @@ namespace Ralmelix.ViewModels
                     throw new ArgumentException("unexpected routing mode");
             }
 
-            RoutingModeItem modeItem = vmRoutingModeSelection.Modes.FirstOrDefault(x => x.Mode == outerModeValue);
+            RoutingModeItem modeItem = vmRoutingModeSelection.Modes.FirstOrDefault(x => x.Mode == currentMode);
             // If the current mode is not offered, the first mode is preselected.
             if (modeItem == null)
                 modeItem = vmRoutingModeSelection.Modes[0];

@@ -502,7 +502,7 @@ namespace Ralmelix.ViewModels
         // saved favorite order.
         string[] AssignFavoriteGroups(IEnumerable<ServerItem> servers)
         {
-            var customExpanded = VPNApp.SettingsManager?.ExpandedRegions != null
+            var expandedRegions = VPNApp.SettingsManager?.ExpandedRegions != null
                 ? new HashSet<string>(VPNApp.SettingsManager.ExpandedRegions.Cast<string>())
                 : new HashSet<string>();
             var favoriteIDs = VPNApp.SettingsManager?.FavoriteNodeIDNames != null
@@ -521,8 +521,8 @@ namespace Ralmelix.ViewModels
                 // listed.
                 server.SetExpandedWithoutSaving(isFavorite ||
                     (server.Region == "custom"
-                        ? !customExpanded.Contains("custom-collapsed")
-                        : customExpanded.Contains(server.Region)));
+                        ? !expandedRegions.Contains("custom-collapsed")
+                        : expandedRegions.Contains(server.Region)));
                 server.GroupHeader = isFavorite
                     ? favoritesHeader
                     : LocalizationHelper.GetString("loc_Region_" + RegionLocalizationSuffix(server.Region));
@@ -676,19 +676,19 @@ namespace Ralmelix.ViewModels
         {
             if (switchTarget != null)
             {
-                status = ConnectionRequest.Switch;
+                pendingRequest = ConnectionRequest.Switch;
                 ConnectionState = ConnectionState.Connecting;
                 ConnectRequiresElevation = false;
                 ServiceRecoveryFailed = false;
             }
             else if (IsConnected)
             {
-                status = ConnectionRequest.Disconnect;
+                pendingRequest = ConnectionRequest.Disconnect;
                 ConnectionState = ConnectionState.Disconnecting;
             }
             else
             {
-                status = ConnectionRequest.Connect;
+                pendingRequest = ConnectionRequest.Connect;
                 ConnectionState = ConnectionState.Connecting;
                 ConnectRequiresElevation = false;
                 ServiceRecoveryFailed = false;
@@ -698,7 +698,7 @@ namespace Ralmelix.ViewModels
 
         // Target of an in-flight tap-to-switch; non-null only while one is in flight.
         ServerItem switchTarget;
-        ConnectionRequest status = ConnectionRequest.None;
+        ConnectionRequest pendingRequest = ConnectionRequest.None;
         bool switchTeardownTimedOut;
 
         async Task<bool> PerformConnectDisconnect(object parameter)
@@ -706,7 +706,7 @@ namespace Ralmelix.ViewModels
             try
             {
                 // Copied once so the whole operation acts on the request chosen before it started.
-                var action = status;
+                var action = pendingRequest;
 
                 var actionResult = false;
                 switch (action)
@@ -754,7 +754,7 @@ namespace Ralmelix.ViewModels
             switchTeardownTimedOut = false;
 
             RefreshServerList();
-            status = ConnectionRequest.None;
+            pendingRequest = ConnectionRequest.None;
             // State events that came during the command kept Connecting or Disconnecting; the
             // state text follows the connection again.
             UpdateConnectStateText();
@@ -767,11 +767,11 @@ namespace Ralmelix.ViewModels
         internal void UpdateConnectStateText()
         {
             // While a request is in flight, its state wins over whatever appConnection reports.
-            if (status == ConnectionRequest.Connect || status == ConnectionRequest.Switch)
+            if (pendingRequest == ConnectionRequest.Connect || pendingRequest == ConnectionRequest.Switch)
             {
                 ConnectionState = ConnectionState.Connecting;
             }
-            else if (status == ConnectionRequest.Disconnect)
+            else if (pendingRequest == ConnectionRequest.Disconnect)
             {
                 ConnectionState = ConnectionState.Disconnecting;
             }
@@ -914,23 +914,23 @@ namespace Ralmelix.ViewModels
                 dialogControls.HideDialog,
                 dialogControls.GoToSmartRoutingSettings
                 );
-            RoutingMode outerModeValue;
+            RoutingMode currentMode;
             // Only Smart and Global are handled; any other mode throws ArgumentException before
             // the dialog opens.
             switch (appConnection.SelectedRoutingMode)
             {
                 case RoutingMode.Smart:
-                    outerModeValue = RoutingMode.Smart;
+                    currentMode = RoutingMode.Smart;
                     break;
 
                 case RoutingMode.Global:
-                    outerModeValue = RoutingMode.Global;
+                    currentMode = RoutingMode.Global;
                     break;
 
                 default:
                     throw new ArgumentException("unexpected routing mode");
             }
-            RoutingModeItem selectedItem = vm.Modes.FirstOrDefault(x => x.Mode == outerModeValue);
+            RoutingModeItem selectedItem = vm.Modes.FirstOrDefault(x => x.Mode == currentMode);
             // Falls back to the first listed mode when the current one is not offered.
             if (selectedItem == null)
                 selectedItem = vm.Modes[0];

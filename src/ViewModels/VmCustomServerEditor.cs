@@ -312,11 +312,11 @@ namespace Ralmelix.ViewModels
         {
             // Without a local service manager, this returns a service_unavailable result instead
             // of throwing. Debug logging defaults to true when settings are absent.
-            var coordinator = VPNApp.ConnectionManager?.LocalServiceManager;
-            if (coordinator == null)
+            var serviceManager = VPNApp.ConnectionManager?.LocalServiceManager;
+            if (serviceManager == null)
                 return Task.FromResult(new ServerTestResult { Error = "service_unavailable" });
 
-            return coordinator.TestServer(server, password, VPNApp.SettingsManager?.DebugLoggingEnabled ?? true);
+            return serviceManager.TestServer(server, password, VPNApp.SettingsManager?.DebugLoggingEnabled ?? true);
         }
     }
 }

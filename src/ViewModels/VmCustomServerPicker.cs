@@ -148,15 +148,13 @@ namespace Ralmelix.ViewModels
 
         public static VmCustomServerPicker ForImport(IEnumerable<CustomServerEntry> entries, Action hideDialog)
         {
-            var vm = new VmCustomServerPicker(
+            return new VmCustomServerPicker(
                 PickerMode.Import,
                 entries.Select(e => new CustomServerPickerItem(e,
                     LocalizationHelper.GetString(VPNApp.CustomServers.Existing(e.Server) == null
                         ? "loc_CustomServers_New"
                         : "loc_CustomServers_Updates"))).ToList(),
                 hideDialog);
-
-            return vm;
         }
 
         /// <summary>
@@ -209,7 +207,7 @@ namespace Ralmelix.ViewModels
             {
                 // Sealing runs on the thread pool to keep the UI responsive. IsBusy is reset in
                 // finally even if it throws.
-                return await Task.Run(() => EncryptedServerList.Seal(plain, password, 600000).Encode());
+                return await Task.Run(() => EncryptedServerList.Seal(plain, password).Encode());
             }
             finally
             {

@@ -41,7 +41,7 @@ namespace Ralmelix.ViewModels
             {
                 // The substring checks come first and match anywhere in the URL, so a full path
                 // ending in one of those names is caught here.
-                string imageUrlStr = Convert.ToString(Method.ImageUrl);
+                string imageUrlStr = Method.ImageUrl;
 
                 // Each resource key must exist in the application resources, since FindResource
                 // throws when a key is missing.

@@ -164,7 +164,7 @@ namespace Ralmelix.ViewModels
             ShowSettingsCommand = new ActionCommand(ShowSettings);
 
             // Compute 'IsSettingsUpdateAvailable' here so the header alert sets immediately on app launch.
-            UpdateSettings();
+            RefreshSettingsUpdateAvailable();
 
             SupportCommand =
                 new ActionCommand(() => VpnAppStub.OpenUri(VpnAppAccount.SupportUri));
@@ -204,11 +204,11 @@ namespace Ralmelix.ViewModels
             if (e.PropertyName == nameof(SettingsManager.GeoAllDatabaseUpdate) ||
                 e.PropertyName == nameof(SettingsManager.GeoAllDatabaseFileVersion))
             {
-                UpdateSettings();
+                RefreshSettingsUpdateAvailable();
             }
         }
 
-        void UpdateSettings()
+        void RefreshSettingsUpdateAvailable()
         {
             IsSettingsUpdateAvailable = VPNApp.SettingsManager.IsGeoAllDatabaseUpdateAvailable;
         }

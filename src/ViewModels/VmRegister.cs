@@ -116,12 +116,9 @@ namespace Ralmelix.ViewModels
 
         public void HandleSecondPasswordChanged()
         {
-            var pwd1 = Password1Text;
-            var pwd2 = Password2Text;
-
             // String != compares by value and case-sensitively; two nulls count as equal, so the
             // popup stays hidden.
-            SecondPasswordPopupVisible = pwd1 != pwd2;
+            SecondPasswordPopupVisible = Password1Text != Password2Text;
             HandlePropertyChanged(nameof(SecondPasswordPopupVisible));
         }
 

@@ -22,10 +22,9 @@ namespace Ralmelix.ViewModels
 
         public string FlagUri {
             get {
-                var code = Code;
                 // Built from Code as given. For example, "us" gives
                 // "/Resources/CountryFlags/us.png".
-                return "/Resources/CountryFlags/" + code + ".png";
+                return "/Resources/CountryFlags/" + Code + ".png";
             }
         }
 

@@ -48,7 +48,7 @@ namespace Ralmelix.ViewModels
 
             this.dialogControls = dialogControls;
 
-            HideDialogCommand = new ActionCommand((Action)(this.dialogControls.HideDialog));
+            HideDialogCommand = new ActionCommand(this.dialogControls.HideDialog);
 
             Socks_ShowCommand = new ActionCommand(Cmd_ShowSocks);
             Socks_AcceptCommand = new ActionCommand(Cmd_AcceptSocks);
@@ -123,10 +123,10 @@ namespace Ralmelix.ViewModels
             manualUpdateCheckFailed = false;
             try
             {
-                var account = await app.Account.GetAppUpdateWithFiles();
+                var updates = await app.Account.GetAppUpdateWithFiles();
                 // GetAppUpdateWithFiles answers null, not an exception, when the check failed.
-                manualUpdateCheckFailed = account == null;
-                return account?.App;
+                manualUpdateCheckFailed = updates == null;
+                return updates?.App;
             }
             catch (Exception ex)
             {
@@ -144,18 +144,18 @@ namespace Ralmelix.ViewModels
 
             if (appUpdate != null)
             {
-                var uc = ViewInstantiation.MkView<UpdateViewControl, VmUpdateDialog>(new VmUpdateDialog(appUpdate, new Action(dialogControls.HideDialog)));
+                var uc = ViewInstantiation.MkView<UpdateViewControl, VmUpdateDialog>(new VmUpdateDialog(appUpdate, dialogControls.HideDialog));
                 dialogControls.ShowDialog(uc);
                 return;
             }
 
             // A null result means either the check failed or the app is current, and the flag
             // chooses the message.
-            var stub = manualUpdateCheckFailed
+            var message = manualUpdateCheckFailed
                 ? LocalizationHelper.GetString("loc_CheckForUpdatesFailed")
                 : string.Format(LocalizationHelper.GetString("loc_AppIsUpToDate"), "v" + VPNApp.AppVersion + "b" + VPNApp.AppBuild);
             CustomMessageBox.ShowOK(Application.Current.MainWindow,
-                stub,
+                message,
                 LocalizationHelper.GetString("loc_UpdateSettingsHeader"), null);
         }
 
@@ -905,10 +905,10 @@ namespace Ralmelix.ViewModels
 
             try
             {
-                var account = await app.Account.GetAppUpdateWithFiles();
+                var updates = await app.Account.GetAppUpdateWithFiles();
                 // The database file is found by name case-insensitively. It counts as an update
                 // only if it has a URL and a version above the recorded one.
-                var geoAllDatabaseUpdate = account?.Files?.FirstOrDefault(f => string.Equals(f.Filename, "geo-all.mmdb", StringComparison.OrdinalIgnoreCase));
+                var geoAllDatabaseUpdate = updates?.Files?.FirstOrDefault(f => string.Equals(f.Filename, "geo-all.mmdb", StringComparison.OrdinalIgnoreCase));
                 if (geoAllDatabaseUpdate != null &&
                     !string.IsNullOrEmpty(geoAllDatabaseUpdate.Url) &&
                     geoAllDatabaseUpdate.Version > VPNApp.SettingsManager.GeoAllDatabaseFileVersion)
@@ -916,7 +916,7 @@ namespace Ralmelix.ViewModels
                     VPNApp.SettingsManager.GeoAllDatabaseUpdate = geoAllDatabaseUpdate;
                     State = SmartRoutingDatabaseState.UpdateAvailable;
                 }
-                else if (account == null)
+                else if (updates == null)
                 {
                     // GetAppUpdateWithFiles answers null, not an exception, when the check failed.
                     SmartRoutingDatabaseStatusMessage = LocalizationHelper.GetString("loc_SmartRoutingDatabaseCheckFailed");
@@ -973,8 +973,8 @@ namespace Ralmelix.ViewModels
             dialogControls.ShowDialog(uc);
         }
 
-        private const int MinTunnelMtu = 1280; // IPv6 minimum MTU (also the lowest value Wintun accepts)
-        private const int MaxTunnelMtu = 9000; // Wintun native driver MTU ceiling
+        private const int MinTunnelMtu = SettingsManager.MinTunnelMtu; // IPv6 minimum MTU (also the lowest value Wintun accepts)
+        private const int MaxTunnelMtu = SettingsManager.MaxTunnelMtu; // Wintun native driver MTU ceiling
 
         private void Cmd_AcceptMtu()
         {
@@ -994,8 +994,8 @@ namespace Ralmelix.ViewModels
         /// <summary>
         /// The range is inclusive and excludes the privileged ports below 1024.
         /// </summary>
-        private const int MinSocksPort = 1024;
-        private const int MaxSocksPort = 65535;
+        private const int MinSocksPort = SettingsManager.MinSocksPort;
+        private const int MaxSocksPort = SettingsManager.MaxSocksPort;
 
         private void Cmd_AcceptSocks()
         {

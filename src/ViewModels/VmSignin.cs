@@ -370,8 +370,8 @@ namespace Ralmelix.ViewModels
 
         private void GenerateQRCode(string payload)
         {
-            using (var qRCodeData = QRCodeGenerator.GenerateQrCode(payload, QRCodeGenerator.ECCLevel.M, true))
-            using (var xamlRenderer = new XamlQRCode(qRCodeData))
+            using (var qrCodeData = QRCodeGenerator.GenerateQrCode(payload, QRCodeGenerator.ECCLevel.M, true))
+            using (var xamlRenderer = new XamlQRCode(qrCodeData))
             {
                 // The image is produced and assigned on the main thread, where the bound view
                 // reads it.

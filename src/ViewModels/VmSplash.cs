@@ -234,7 +234,7 @@ namespace Ralmelix.ViewModels
                 // A finished check is used directly. Otherwise wait for whichever comes first: the
                 // check or a skip click.
                 var settled = updateCheck.IsCompleted
-                    ? (Task)updateCheck
+                    ? updateCheck
                     : await Task.WhenAny(updateCheck, skipUpdateCheck.Task);
 
                 // Reset in both outcomes so the button hides and later clicks do nothing.
